@@ -142,11 +142,11 @@ public sealed class CountdownCommander
             TimeSpan span;
             try
             {
-                // Values beyond the TimeSpan range throw OverflowException and are reported as
-                // invalid_argument.
+                // Values beyond the TimeSpan range throw ArgumentOutOfRangeException and are
+                // reported as invalid_argument.
                 span = TimeSpan.FromMilliseconds(delta);
             }
-            catch (OverflowException)
+            catch (ArgumentOutOfRangeException)
             {
                 return (false, "invalid_argument");
             }
@@ -166,7 +166,7 @@ public sealed class CountdownCommander
             {
                 duration = TimeSpan.FromMilliseconds(ms);
             }
-            catch (OverflowException)
+            catch (ArgumentOutOfRangeException)
             {
                 return (false, "invalid_argument");
             }
