@@ -264,15 +264,15 @@ internal sealed class TrayIcon : IDisposable
             // The system menu below is used as a fallback when the custom menu reports false or
             // throws.
             if (ChromeMenu.TryShow(_hwnd, x.X, x.Y, [
-                ChromeMenu.Entry.Command(Menu.Toggle, _overlayVisible() ? "隐藏" : "显示", glyph: ChromeMenu.Glyph.Hide),
-                ChromeMenu.Entry.Command(Menu.Bind, "绑定手机", glyph: ChromeMenu.Glyph.Phone),
+                ChromeMenu.Entry.Command(Menu.Toggle, _overlayVisible() ? "隐藏" : "显示", true, ChromeMenu.Glyph.Hide),
+                ChromeMenu.Entry.Command(Menu.Bind, "绑定手机", true, ChromeMenu.Glyph.Phone),
                 ChromeMenu.Entry.Sep(),
-                ChromeMenu.Entry.Command(Menu.BgTransparent, "透明", selected: y == OverlayBackground.Transparent),
-                ChromeMenu.Entry.Command(Menu.BgDark, "深色底", selected: y == OverlayBackground.Dark),
-                ChromeMenu.Entry.Command(Menu.BgLight, "浅色底", selected: y == OverlayBackground.Light),
+                ChromeMenu.Entry.Command(Menu.BgTransparent, "透明", true, ChromeMenu.Glyph.None, isChecked: y == OverlayBackground.Transparent),
+                ChromeMenu.Entry.Command(Menu.BgDark, "深色底", true, ChromeMenu.Glyph.None, isChecked: y == OverlayBackground.Dark),
+                ChromeMenu.Entry.Command(Menu.BgLight, "浅色底", true, ChromeMenu.Glyph.None, isChecked: y == OverlayBackground.Light),
                 ChromeMenu.Entry.Sep(),
-                ChromeMenu.Entry.Command(Menu.Update, "一键更新"),
-                ChromeMenu.Entry.Command(Menu.Exit, "退出", glyph: ChromeMenu.Glyph.Exit, danger: true)
+                ChromeMenu.Entry.Command(Menu.Update, "一键更新", true, ChromeMenu.Glyph.None),
+                ChromeMenu.Entry.Command(Menu.Exit, "退出", true, ChromeMenu.Glyph.Exit, danger: true)
             ], RunMenu)) return;
         }
         catch (Exception @as)

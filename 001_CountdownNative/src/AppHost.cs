@@ -405,8 +405,8 @@ sealed class AppHost
             snap.Phase,
             snap.Display,
             _commander?.EndText);
-        // Expired is drawn the same way as Ended.
-        _surface.Ended = snap.Phase is CountdownPhase.Ended or CountdownPhase.Expired;
+        // Zeroed is drawn the same way as Ended.
+        _surface.Ended = snap.Phase is CountdownPhase.Ended or CountdownPhase.Zeroed;
         _surface.EndAnimEnabled = _commander?.EndAnimEnabled
             ?? _surface.EndAnimEnabled;
         _surface.EndAnimTemplate = _commander?.EndAnimTemplate
@@ -418,7 +418,7 @@ sealed class AppHost
         _surface.CanResume = snap.Phase == CountdownPhase.Paused && snap.Remaining > TimeSpan.Zero;
         if (_overlay is { Visible: true })
         {
-            _overlay.Present(update: false);
+            _overlay.Present(force: false);
         }
 
         _tray?.Update();
@@ -586,7 +586,7 @@ sealed class AppHost
     private void SetBackground(OverlayBackground background)
     {
         _surface.Background = background;
-        _overlay?.Present(update: true);
+        _overlay?.Present(force: true);
         // A background change is saved and published regardless of whether it came from the tray
         // or the relay.
         PersistWindow();

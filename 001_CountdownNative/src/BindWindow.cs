@@ -398,6 +398,12 @@ internal sealed class BindWindow
                 ValidateRect(_hwnd, IntPtr.Zero);
                 return IntPtr.Zero;
             }
+            if (message == WM_PRINTCLIENT)
+            {
+                GetClientRect(_hwnd, out var rc);
+                Buffer(wParam, rc.Width, rc.Height, Paint);
+                return IntPtr.Zero;
+            }
             if (message == WM_DRAWITEM)
             {
                 var item = Marshal.PtrToStructure<DrawItem>(lParam);
@@ -411,6 +417,8 @@ internal sealed class BindWindow
                 // Notification code 0 is BN_CLICKED.
                 int code = wParam.ToInt32() >> 16 & 0xFFFF;
                 if (id == Bind && code == 0) { Submit(); return IntPtr.Zero; }
+                // IsDialogMessage turns Escape into IDCANCEL (2) before the edit's hook sees it.
+                if (id == 2) { Hide(); return IntPtr.Zero; }
                 if (id == PhoneEdit && (code == EN_SETFOCUS || code == EN_KILLFOCUS))
                 {
                     _focused = code == EN_SETFOCUS;

@@ -242,6 +242,9 @@ internal sealed class ChromeMenu
                 Win32.ValidateRect(_hwnd, 0);
                 return IntPtr.Zero;
             }
+            case Win32.WmPrintClient:
+                Win32.Buffer(wp, _width, _height, Paint);
+                return IntPtr.Zero;
             case Win32.WmActivate:
                 // Low word 0 means this window is losing activation. Clicking elsewhere closes the
                 // menu.

@@ -114,7 +114,7 @@ internal static class ChromeProbe
                 // Bytes come in blue, green, red order. Each pixel counts in at most one bucket.
                 if (r > 235 && g > 235 && b > 235) white++;
                 else if (r < 50 && g < 50 && b < 50) dark++;
-                else if (r < 40 && g > 110 && b > 160) blue++;
+                else if (r < 40 && g > 60 && b > 160) blue++;
             }
             try
             {

@@ -18,6 +18,8 @@ internal static class GdiPlus
     static nint _token;
     static nint _family;
     static nint _captionFamily;
+    public const int SmoothingModeAntiAlias = 4;
+    public const int Format32bppArgb = 0x26200A;
 
     [StructLayout(LayoutKind.Sequential)]
     struct StartupInput

@@ -53,7 +53,7 @@ internal static class Program
                 AppHost.Keep.Host = smoke;
                 return smoke.Run();
             }
-            var host = new AppHost(smoke: false, "wss://relay.example/relay", phone: string.Empty);
+            var host = new AppHost(smoke: false, "wss://relay.example/relay", smokePhone: string.Empty);
             AppHost.Keep.Host = host;
             return host.Run();
         }
@@ -83,6 +83,12 @@ internal static class Program
     [DllImport("kernel32.dll")]
     private static extern bool AllocConsole();
 
+    [DllImport("kernel32.dll")]
+    private static extern nint GetStdHandle(int handle);
+
+    [DllImport("kernel32.dll")]
+    private static extern int GetFileType(nint handle);
+
     private static bool Has(string[] args, string name)
     {
         // Matches "--name" or "--name=value", ignoring case.
@@ -111,10 +117,16 @@ internal static class Program
 
     private static void EnableConsole()
     {
-        // -1 attaches to the parent process's console; without one a new console is opened.
-        if (!AttachConsole(-1))
+        // Output already redirected to a file (1) or a pipe (3) stays there. Otherwise -1 attaches to
+        // the parent process's console; without one a new console is opened. Code page 65001 makes
+        // the console show the UTF-8 written below.
+        if (GetFileType(GetStdHandle(-11)) is not (1 or 3))
         {
-            AllocConsole();
+            if (!AttachConsole(-1))
+            {
+                AllocConsole();
+            }
+            Console.OutputEncoding = System.Text.Encoding.UTF8;
         }
         var stdout = Console.OpenStandardOutput();
         var stderr = Console.OpenStandardError();

@@ -68,7 +68,7 @@ internal static class UpdateApply
 
         // Exit of the recorded PID alone is not enough; the named mutex must also be free before
         // any file is swapped.
-        if (!io.WaitForMutex("Local\\CX-melratix-COUNTDOWN-001", MutexTimeout))
+        if (!io.WaitForMutex("Local\\LORDAVIO-melratix-COUNTDOWN-001", MutexTimeout))
         {
             UpdateSwap.Discard(staged);
             return UpdateApplyOutcome.Fail("更新没有完成：程序仍被占用。当前版本未改动。", true);

@@ -1,7 +1,8 @@
 namespace Countdown.Native;
 
 /// <summary>
-/// Plain settings holder; a new instance starts at 320 by 120 with the end animation on.
+/// Plain settings holder; a new instance starts at 320 by 120, snapped top-right, with the end
+/// animation on.
 /// </summary>
 internal sealed class WindowFile
 {
@@ -9,7 +10,7 @@ internal sealed class WindowFile
     public double Height { get; set; } = 120;
     public double Left { get; set; }
     public double Top { get; set; }
-    public string? SnapCorner { get; set; }
+    public string? SnapCorner { get; set; } = "TopRight";
     public bool PositionLocked { get; set; }
     public string? BackgroundStyle { get; set; }
     public double FontPx { get; set; }

@@ -46,6 +46,29 @@ public static class RelayMessages
             Snapshot = execution.Snapshot
         };
 
+    /// <summary>
+    /// set_10_minutes becomes the 10-minute preset. start_or_pause becomes startOrPause, which the
+    /// host resolves against its own phase. Any other action is sent as the kind itself.
+    /// </summary>
+    public static RelayEnvelope Command(CommandMessage message, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(message);
+        cancellationToken.ThrowIfCancellationRequested();
+        return new RelayEnvelope
+        {
+            Version = 1,
+            Type = "command",
+            SessionId = message.PairingId,
+            CommandId = message.Id,
+            Command = message.Action switch
+            {
+                "set_10_minutes" => new ControlCommand { Kind = "applyPreset", PresetMinutes = 10 },
+                "start_or_pause" => new ControlCommand { Kind = "startOrPause" },
+                _ => new ControlCommand { Kind = message.Action }
+            }
+        };
+    }
+
     public static string ToJson(RelayEnvelope envelope)
         => JsonSerializer.Serialize(envelope, RelayJsonContext.Default.RelayEnvelope);
 

@@ -1,0 +1,8 @@
+namespace Countdown.Native;
+
+internal enum StartupUpdateNotice
+{
+    Available,
+    UpToDate,
+    Failed
+}

@@ -1,0 +1,8 @@
+namespace Countdown.Native;
+
+internal enum UpdateKind
+{
+    Current,
+    Available,
+    Unsupported
+}
