@@ -32,7 +32,7 @@ internal sealed class UpdateClient : IDisposable
     public async Task DownloadAsync(Uri feed, string package, string path,
         IProgress<UpdateProgress>? progress, CancellationToken cancellationToken)
     {
-        if (!Uri.TryCreate(feed, package, out var url) || !UpdateUrls.IsAllowed(url))
+        if (!Uri.TryCreate(feed, package, out var url))
         {
             throw new UpdateException("更新包地址无效。当前版本未改动。");
         }

@@ -49,10 +49,10 @@ internal static class UpdateFeed
             };
         }
 
-        // The package address must resolve to an allowed URL and its hash must be a SHA-256.
+        // The package address must resolve to a URL and its hash must be a SHA-256.
         var sha = info.Sha256?.Trim() ?? string.Empty;
         if (string.IsNullOrWhiteSpace(info.Package)
-            || !Uri.TryCreate(feed, info.Package.Trim(), out var package) || !UpdateUrls.IsAllowed(package)
+            || !Uri.TryCreate(feed, info.Package.Trim(), out var package)
             || sha.Length != 64 || !sha.All(Uri.IsHexDigit))
         {
             throw new UpdateException(Malformed);

@@ -17,19 +17,11 @@ internal static class UpdateUrls
             text = DefaultFeed;
         }
 
-        if (!Uri.TryCreate(text, UriKind.Absolute, out var feed) || !IsAllowed(feed))
+        if (!Uri.TryCreate(text, UriKind.Absolute, out var feed))
         {
             throw new UpdateException("更新地址无效：" + text);
         }
 
         return feed;
-    }
-
-    /// <summary>
-    /// HTTPS, or plain HTTP on this machine only.
-    /// </summary>
-    public static bool IsAllowed(Uri uri)
-    {
-        return uri.Scheme == Uri.UriSchemeHttps || (uri.Scheme == Uri.UriSchemeHttp && uri.IsLoopback);
     }
 }

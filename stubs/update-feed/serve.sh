@@ -4,8 +4,7 @@
 # SHA-256 and serves the folder over HTTP on 127.0.0.1 only.
 #   PORT     port to serve on (default 8765)
 #   VERSION  version of the published package (default 9.9.0)
-# Further arguments go to dotnet publish, e.g. -p:PublishSingleFile=false for a Wine that cannot
-# start single-file builds.
+# Further arguments go to dotnet publish.
 # Feeds served: version.json (the update), bad-hash.json (same package, wrong SHA-256) and
 # malformed.json (not a valid feed). Point the program at one with
 #   COUNTDOWN_UPDATE_FEED=http://127.0.0.1:$PORT/version.json

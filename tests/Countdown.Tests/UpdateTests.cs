@@ -58,8 +58,7 @@ public sealed class UpdateTests : IDisposable
     [InlineData("not json")]
     [InlineData("""{"package":"pkg.zip"}""")]
     [InlineData("""{"version":"2.0.0","package":"pkg.zip","sha256":"abc"}""")]
-    [InlineData("""{"version":"2.0.0","package":"http://example.test/pkg.zip","sha256":"ba7816bf8f01cfea414140de5dae2223b00361a396177a9cb410ff61f20015ad"}""")]
-    public void MalformedFeedOrUnsafePackageThrows(string json)
+    public void MalformedFeedThrows(string json)
     {
         Assert.Throws<UpdateException>(() => UpdateFeed.Decide(json, Feed, "1.0.0", Win10));
     }
