@@ -416,8 +416,9 @@ internal sealed class BindWindow
                 int id = wParam.ToInt32() & 0xFFFF;
                 // Notification code 0 is BN_CLICKED.
                 int code = wParam.ToInt32() >> 16 & 0xFFFF;
-                if (id == Bind && code == 0) { Submit(); return IntPtr.Zero; }
-                // IsDialogMessage turns Escape into IDCANCEL (2) before the edit's hook sees it.
+                // IsDialogMessage turns Enter into IDOK (1) and Escape into IDCANCEL (2) before the
+                // edit's hook sees them.
+                if ((id == Bind && code == 0) || id == 1) { Submit(); return IntPtr.Zero; }
                 if (id == 2) { Hide(); return IntPtr.Zero; }
                 if (id == PhoneEdit && (code == EN_SETFOCUS || code == EN_KILLFOCUS))
                 {
