@@ -402,9 +402,9 @@ internal sealed class TrayIcon : IDisposable
 
         var y = Environment.ProcessPath;
         if (string.IsNullOrEmpty(y) || Win32.ExtractIconEx(y, 0, out var @as, out var by, 1) == 0) return nint.Zero;
-        // ExtractIconEx returns both a large and a small icon. The large one is destroyed unless
-        // it is the same handle, and the small one is preferred.
-        if (@as != nint.Zero && @as != by) Win32.DestroyIcon(@as);
+        // ExtractIconEx returns both a large and a small icon. The small one is preferred; the
+        // large one is destroyed only when a different small one came back.
+        if (@as != nint.Zero && by != nint.Zero && @as != by) Win32.DestroyIcon(@as);
         return by != nint.Zero ? by : @as;
     }
 }

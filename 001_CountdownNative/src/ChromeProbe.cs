@@ -138,9 +138,9 @@ internal static class ChromeProbe
         if (bitmap != 0) Win32.DeleteObject(bitmap);
         Win32.DeleteDC(memory);
         Win32.ReleaseDC(window, screen);
-        // The check is chosen by the file path. Example: a 208x123 menu has 25584 pixels and
+        // The check is chosen by the file name. Example: a 208x123 menu has 25584 pixels and
         // passes with more than 12792 white and more than 80 dark pixels.
-        verdict = path.Contains("menu", StringComparison.OrdinalIgnoreCase)
+        verdict = Path.GetFileName(path).Contains("menu", StringComparison.OrdinalIgnoreCase)
             ? (printed && white > total / 2 && dark > 80 ? "menu-ok" : "menu-blank")
             : (printed && blue > 200 && white > total / 5 && dark * 2 < total ? "panel-ok" : "panel-blank");
         return $"{verdict} {width}x{height} white={white} dark={dark} blue={blue} print={printed}";

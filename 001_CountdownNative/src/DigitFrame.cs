@@ -89,8 +89,9 @@ internal sealed class DigitFrame(int width, int height, byte[] premultiplied)
             var metricText = DigitFrame.Canonical(text);
             var drawBounds = wb;
             // Canonical differs from text whenever the text holds a non-zero digit. Frames for
-            // "10:00" and "11:11" therefore get the same size, measured from "00:00".
-            if ((active && paint.LockScale) || !string.Equals(metricText, text, StringComparison.Ordinal))
+            // "10:00" and "11:11" therefore get the same size, measured from "00:00". A transparent
+            // frame is always measured at its fixed layout size, so rise does not resize it.
+            if (transparent || (active && paint.LockScale) || !string.Equals(metricText, text, StringComparison.Ordinal))
             {
                 var metric = Measure(family, format, metricText, layoutSize);
                 if (metric.Width >= 1 && metric.Height >= 1) drawBounds = metric;

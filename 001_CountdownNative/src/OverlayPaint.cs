@@ -167,7 +167,7 @@ internal static class GdiPlus
     static extern nint SHCreateMemStream(byte[] data, uint length);
 
     /// <summary>
-    /// Memory streams handed to GDI+ are added here and never released.
+    /// Memory streams handed to GDI+ are listed here until their decoded image is disposed.
     /// </summary>
     static readonly List<nint> PngStreams = new();
 
@@ -394,16 +394,16 @@ internal static class GdiPlus
     public static nint BitmapFromPng(byte[] png)
     {
         Ensure();
-        // 流不能提前释放。GDI+ 后面要用流里的解码结果，所以成功后留到进程结束。
+        // 流要等解码出的图像释放后才能释放。
         nint stream = SHCreateMemStream(png, (uint)png.Length);
         if (stream == 0)
             throw new InvalidOperationException("图标流没有建起来");
-        // The stream is recorded before decoding, so it is kept even when decoding fails.
+        // The stream is recorded before decoding, and released with the decoded image on every path.
         PngStreams.Add(stream);
-        nint image;
-        Check(GdipCreateBitmapFromStream(stream, out image));
+        nint image = 0;
         try
         {
+            Check(GdipCreateBitmapFromStream(stream, out image));
             uint width;
             Check(GdipGetImageWidth(image, out width));
             uint height;
@@ -432,8 +432,10 @@ internal static class GdiPlus
         }
         finally
         {
-            // The decoded image is released on every path.
-            DisposeImage(image);
+            // The decoded image is released on every path, then its stream.
+            if (image != 0) DisposeImage(image);
+            PngStreams.Remove(stream);
+            Marshal.Release(stream);
         }
     }
 

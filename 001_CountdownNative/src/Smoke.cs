@@ -48,7 +48,7 @@ internal static class Smoke
                 // Success means the commands were sent. No reply to them is read.
                 return true;
             }
-            catch (Exception exception) when (exception is not OperationCanceledException)
+            catch (Exception exception) when (exception is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
             {
                 AppLog.Write("smoke", exception.ToString());
                 await Task.Delay(250, cancellationToken);

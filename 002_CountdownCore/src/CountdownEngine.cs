@@ -469,8 +469,10 @@ public sealed class CountdownEngine : IDisposable
         // 回拨不受信任：不冻结单调时间，也不让显示值非物理地增加；仅把墙钟基准推回前进端。
         if (wall < TimeSpan.Zero)
         {
-            // Moving the wall anchor to now makes a later forward jump measure from here, not from
-            // before the setback.
+            // Re-anchoring both clocks at now, with the remaining time carried over, makes a later
+            // forward jump measure from here, not from before the setback.
+            _anchorRemaining = SubtractClamped(_anchorRemaining, monotonic);
+            _anchorTimestamp = timestamp;
             _anchorUtc = nowUtc;
             return;
         }

@@ -7,6 +7,9 @@ using Countdown.Audio;
 using Countdown.Core;
 using Countdown.Native;
 using Countdown.RelayStub;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 
 namespace Countdown.Tests;
 
@@ -68,6 +71,50 @@ public sealed class RelayWorkerTests
         {
             await relay.DisposeAsync();
         }
+    }
+
+    [Fact]
+    public async Task SmokeRetriesWhenTheFirstHelloGoesUnanswered()
+    {
+        var port = FreePort();
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
+        await using var relay = builder.Build();
+        relay.UseWebSockets();
+        var connections = 0;
+        var received = new List<string>();
+        relay.Map("/relay", async context =>
+        {
+            using var socket = await context.WebSockets.AcceptWebSocketAsync();
+            // The first connection's hello is never answered; a later one gets a snapshot.
+            var answer = Interlocked.Increment(ref connections) > 1;
+            var buffer = new byte[16 * 1024];
+            try
+            {
+                while (true)
+                {
+                    var result = await socket.ReceiveAsync(buffer.AsMemory(), context.RequestAborted);
+                    if (result.MessageType == WebSocketMessageType.Close) return;
+                    var text = Encoding.UTF8.GetString(buffer, 0, result.Count);
+                    lock (received) received.Add(text);
+                    if (answer && text.Contains("\"hello\""))
+                    {
+                        await socket.SendAsync(Encoding.UTF8.GetBytes(RelayMessages.ToJson(new RelayEnvelope { Type = "snapshot" })),
+                            WebSocketMessageType.Text, true, context.RequestAborted);
+                    }
+                }
+            }
+            catch (Exception ex) when (ex is WebSocketException or OperationCanceledException)
+            {
+            }
+        });
+        await relay.StartAsync();
+
+        var ok = await Smoke.DriveAsync($"ws://127.0.0.1:{port}/relay", Phone, CancellationToken.None);
+
+        Assert.True(ok);
+        Assert.True(connections >= 2);
+        lock (received) Assert.Contains(received, text => text.Contains("desktop-smoke-3"));
     }
 
     private static async Task<(RelayEnvelope Start, RelayEnvelope Forbidden)> ControlAsync(int port)
