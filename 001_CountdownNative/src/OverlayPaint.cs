@@ -166,11 +166,6 @@ internal static class GdiPlus
     [DllImport("shlwapi.dll", EntryPoint = "SHCreateMemStream")]
     static extern nint SHCreateMemStream(byte[] data, uint length);
 
-    /// <summary>
-    /// Memory streams handed to GDI+ are listed here until their decoded image is disposed.
-    /// </summary>
-    static readonly List<nint> PngStreams = new();
-
     [DllImport("gdiplus.dll")]
     public static extern int GdipGraphicsClear(nint graphics, uint color);
 
@@ -398,8 +393,7 @@ internal static class GdiPlus
         nint stream = SHCreateMemStream(png, (uint)png.Length);
         if (stream == 0)
             throw new InvalidOperationException("图标流没有建起来");
-        // The stream is recorded before decoding, and released with the decoded image on every path.
-        PngStreams.Add(stream);
+        // The stream is released with the decoded image on every path, even when decoding fails.
         nint image = 0;
         try
         {
@@ -434,7 +428,6 @@ internal static class GdiPlus
         {
             // The decoded image is released on every path, then its stream.
             if (image != 0) DisposeImage(image);
-            PngStreams.Remove(stream);
             Marshal.Release(stream);
         }
     }
