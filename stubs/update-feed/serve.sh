@@ -20,7 +20,7 @@ www="$out/www"
 
 rm -rf "$out"
 mkdir -p "$www"
-dotnet publish "$repo/001_CountdownNative" -c Release -r win-x64 --self-contained \
+dotnet publish "$repo/Countdown.Native" -c Release -r win-x64 --self-contained \
     -p:PublishSingleFile=true -p:Version="$version" -o "$out/publish" "$@"
 
 # The published files sit at the root of the zip, Countdown.Native.exe among them.
