@@ -1,7 +1,7 @@
 namespace Countdown.Core;
 
 /// <summary>
-/// 创建后不可变的权威状态载荷（§10.4；B-6：结束动画模板随状态下发）。
+/// 创建后不可变的权威状态载荷（结束动画模板随状态下发）。
 /// </summary>
 public sealed class AuthoritativeSnapshot
 {

@@ -1,7 +1,7 @@
 namespace Countdown.Core;
 
 /// <summary>
-/// 状态变化通知（M-07）。Display 是 Core 生成的展示值；UI 只消费。
+/// 状态变化通知。Display 是 Core 生成的展示值；UI 只消费。
 /// </summary>
 public sealed class CountdownChangedEventArgs : EventArgs
 {

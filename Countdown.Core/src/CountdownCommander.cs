@@ -33,7 +33,7 @@ public sealed class CountdownCommander
 
     public string EndAnimTemplate => _endAnimTemplate;
 
-    /// <summary>启动恢复默认 endText（§8.5.2）；返回值表示是否改变。</summary>
+    /// <summary>启动恢复默认 endText；返回值表示是否改变。</summary>
     public bool RestoreEndText(string? endText)
     {
         // A value that fails normalization restores the default caption instead of being rejected.

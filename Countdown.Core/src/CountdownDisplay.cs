@@ -1,7 +1,7 @@
 namespace Countdown.Core;
 
 /// <summary>
-/// 展示文本格式化（M-08）。显示秒向上取整，正剩余不会显示 00:00。
+/// 展示文本格式化。显示秒向上取整，正剩余不会显示 00:00。
 /// </summary>
 public static class CountdownDisplay
 {

@@ -4,7 +4,7 @@ namespace Countdown.Core;
 
 /// <summary>
 /// 倒计时权威。运行语义以构造参数为唯一真相；<see cref="DefaultDuration"/> 仅是 Reset
-/// 与无显式值构造的公开默认（R4 edge 探针）。
+/// 与无显式值构造的公开默认。
 /// </summary>
 public sealed class CountdownEngine : IDisposable
 {

@@ -1,8 +1,8 @@
 namespace Countdown.Core;
 
 /// <summary>
-/// R1：结束动画开关 + 模板判别式（契约 §7 / §17）。
-/// 模板名遵循 feature-boundaries §8.5.2：breathe / blink / bounce / alert；
+/// 结束动画开关 + 模板判别式。
+/// 模板名：breathe / blink / bounce / alert；
 /// 非法模板回退 breathe（最小惊扰），开关语义 enabled==false 时仍保留模板供恢复。
 /// </summary>
 public static class EndAnim
@@ -69,7 +69,7 @@ public static class EndAnim
 }
 
 /// <summary>
-/// R1：结束动画帧采样（契约 §7.3）。
+/// 结束动画帧采样。
 /// </summary>
 public readonly struct EndAnimSample
 {
