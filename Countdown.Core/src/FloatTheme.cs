@@ -7,10 +7,10 @@ public static class FloatTheme
     /// </summary>
     public static bool TryNormalize(string? theme, out string normalized)
     {
-        string? values = theme?.Trim().ToLowerInvariant();
-        if (values == "transparent" || values == "dark" || values == "light")
+        string? trimmed = theme?.Trim().ToLowerInvariant();
+        if (trimmed == "transparent" || trimmed == "dark" || trimmed == "light")
         {
-            normalized = values;
+            normalized = trimmed;
             return true;
         }
         normalized = "transparent";
