@@ -552,14 +552,14 @@ public sealed class CountdownEngine : IDisposable
         }
     }
 
-    private static TimeSpan SubtractClamped(TimeSpan left, TimeSpan wall)
+    private static TimeSpan SubtractClamped(TimeSpan left, TimeSpan elapsed)
     {
-        if (wall <= TimeSpan.Zero)
+        if (elapsed <= TimeSpan.Zero)
         {
             return left < TimeSpan.Zero ? TimeSpan.Zero : left;
         }
 
-        return wall >= left ? TimeSpan.Zero : left - wall;
+        return elapsed >= left ? TimeSpan.Zero : left - elapsed;
     }
 
     /// <summary>
@@ -579,7 +579,6 @@ public sealed class CountdownEngine : IDisposable
         var freq = unchecked((ulong)frequency);
         var ticks = (delta / freq) * ticksPerSecond + ((delta % freq) * ticksPerSecond) / freq;
         // 超出 TimeSpan 可表示范围的极端值饱和为 MaxValue。
-        const long maxTimeSpanTicks = long.MaxValue;
-        return ticks >= (ulong)maxTimeSpanTicks ? TimeSpan.MaxValue : TimeSpan.FromTicks((long)ticks);
+        return ticks >= (ulong)TimeSpan.MaxValue.Ticks ? TimeSpan.MaxValue : TimeSpan.FromTicks((long)ticks);
     }
 }
