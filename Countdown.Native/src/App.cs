@@ -16,26 +16,26 @@ internal sealed class EndTextBook
 {
     readonly Dictionary<string, string> _byPhone = new(StringComparer.Ordinal);
 
-    public static EndTextBook From(EndTextFile? x)
+    public static EndTextBook From(EndTextFile? file)
     {
-        var y = new EndTextBook();
+        var book = new EndTextBook();
         // Entries whose text fails EndCaption.TryNormalize are dropped. Their phone then falls
         // back to the default text.
-        if (x?.ByPhone == null) return y;
-        foreach (var by in x.ByPhone)
-            if (EndCaption.TryNormalize(by.Value, out var @do)) y._byPhone[by.Key] = @do;
-        return y;
+        if (file?.ByPhone == null) return book;
+        foreach (var entry in file.ByPhone)
+            if (EndCaption.TryNormalize(entry.Value, out var text)) book._byPhone[entry.Key] = text;
+        return book;
     }
 
-    public string TextFor(string? x)
+    public string TextFor(string? pairingCode)
     {
         // Phones with no stored text get the built-in default.
-        return _byPhone.TryGetValue(Key(x), out var y) ? y : "时间到";
+        return _byPhone.TryGetValue(Key(pairingCode), out var text) ? text : "时间到";
     }
 
-    public void Remember(string? x, string y)
+    public void Remember(string? pairingCode, string text)
     {
-        _byPhone[Key(x)] = y;
+        _byPhone[Key(pairingCode)] = text;
     }
 
     public EndTextFile ToFile()
@@ -48,9 +48,9 @@ internal sealed class EndTextBook
     /// Any code that fails to normalize or is not mainland mobile maps to the shared "local" entry.
     /// All such phones therefore share one text.
     /// </summary>
-    static string Key(string? x)
+    static string Key(string? pairingCode)
     {
-        return PairingCodes.TryNormalize(x, out var y) && PairingCodes.IsMainlandMobile(y) ? y : "local";
+        return PairingCodes.TryNormalize(pairingCode, out var code) && PairingCodes.IsMainlandMobile(code) ? code : "local";
     }
 }
 
@@ -62,34 +62,34 @@ internal static class JsonFiles
         return Read<WindowFile>(Path.Combine(DataDir.Root, "window.json"), NativeJsonContext.Default.WindowFile) ?? new WindowFile();
     }
 
-    public static void SaveWindow(WindowFile x)
+    public static void SaveWindow(WindowFile window)
     {
-        Write(Path.Combine(DataDir.Root, "window.json"), x, NativeJsonContext.Default.WindowFile);
+        Write(Path.Combine(DataDir.Root, "window.json"), window, NativeJsonContext.Default.WindowFile);
     }
 
     public static RelayFile LoadRelay()
     {
-        var x = Read<RelayFile>(Path.Combine(DataDir.Root, "relay.json"), NativeJsonContext.Default.RelayFile) ?? new RelayFile();
+        var relay = Read<RelayFile>(Path.Combine(DataDir.Root, "relay.json"), NativeJsonContext.Default.RelayFile) ?? new RelayFile();
         // A blank URL falls back to the default relay. Otherwise surrounding whitespace is
         // trimmed.
-        x.Url = string.IsNullOrWhiteSpace(x.Url) ? "wss://relay-host.example/relay" : x.Url.Trim();
-        if (PairingCodes.TryNormalize(x.PairingCode, out var y) && PairingCodes.IsMainlandMobile(y))
+        relay.Url = string.IsNullOrWhiteSpace(relay.Url) ? "wss://relay-host.example/relay" : relay.Url.Trim();
+        if (PairingCodes.TryNormalize(relay.PairingCode, out var code) && PairingCodes.IsMainlandMobile(code))
         {
-            x.PairingCode = y;
+            relay.PairingCode = code;
         }
         else
         {
             // A host key is never kept without a valid pairing code, so both are cleared together.
-            x.PairingCode = string.Empty;
-            x.HostKey = string.Empty;
+            relay.PairingCode = string.Empty;
+            relay.HostKey = string.Empty;
         }
 
-        return x;
+        return relay;
     }
 
-    public static void SaveRelay(RelayFile x)
+    public static void SaveRelay(RelayFile relay)
     {
-        Write(Path.Combine(DataDir.Root, "relay.json"), x, NativeJsonContext.Default.RelayFile);
+        Write(Path.Combine(DataDir.Root, "relay.json"), relay, NativeJsonContext.Default.RelayFile);
     }
 
     public static EndTextBook LoadEndTexts()
@@ -97,40 +97,40 @@ internal static class JsonFiles
         return EndTextBook.From(Read<EndTextFile>(Path.Combine(DataDir.Root, "endtext.json"), NativeJsonContext.Default.EndTextFile));
     }
 
-    public static void SaveEndTexts(EndTextBook x)
+    public static void SaveEndTexts(EndTextBook book)
     {
-        Write(Path.Combine(DataDir.Root, "endtext.json"), x.ToFile(), NativeJsonContext.Default.EndTextFile);
+        Write(Path.Combine(DataDir.Root, "endtext.json"), book.ToFile(), NativeJsonContext.Default.EndTextFile);
     }
 
     public static SoundProfile LoadSound()
     {
         try
         {
-            var x = Path.Combine(DataDir.Root, "sound.json");
-            if (!File.Exists(x)) return SoundProfile.CreateDefault();
+            var path = Path.Combine(DataDir.Root, "sound.json");
+            if (!File.Exists(path)) return SoundProfile.CreateDefault();
             // An unparsable file yields the default profile, the same as a missing one.
-            return SoundProfile.TryParse(File.ReadAllText(x)) ?? SoundProfile.CreateDefault();
+            return SoundProfile.TryParse(File.ReadAllText(path)) ?? SoundProfile.CreateDefault();
         }
-        catch (Exception x)
+        catch (Exception ex)
         {
-            AppLog.Write("settings", x.Message);
+            AppLog.Write("settings", ex.Message);
             return SoundProfile.CreateDefault();
         }
     }
 
-    public static void SaveSound(SoundProfile x)
+    public static void SaveSound(SoundProfile profile)
     {
         try
         {
-            var y = Path.Combine(DataDir.Root, "sound.json");
+            var path = Path.Combine(DataDir.Root, "sound.json");
             Directory.CreateDirectory(DataDir.Root);
-            var by = y + ".tmp";
-            File.WriteAllText(by, x.ToJson());
-            File.Move(by, y, overwrite: true);
+            var tempPath = path + ".tmp";
+            File.WriteAllText(tempPath, profile.ToJson());
+            File.Move(tempPath, path, overwrite: true);
         }
-        catch (Exception @as)
+        catch (Exception ex)
         {
-            AppLog.Write("settings", @as.Message);
+            AppLog.Write("settings", ex.Message);
         }
     }
 
@@ -138,36 +138,36 @@ internal static class JsonFiles
     /// Returns null for a missing, unreadable or malformed file, and for JSON null. Callers
     /// substitute defaults.
     /// </summary>
-    static T? Read<T>(string x, JsonTypeInfo<T> y)
+    static T? Read<T>(string path, JsonTypeInfo<T> typeInfo)
         where T : class
     {
         try
         {
-            if (!File.Exists(x)) return null;
-            return JsonSerializer.Deserialize(File.ReadAllText(x), y);
+            if (!File.Exists(path)) return null;
+            return JsonSerializer.Deserialize(File.ReadAllText(path), typeInfo);
         }
-        catch (Exception by)
+        catch (Exception ex)
         {
-            AppLog.Write("settings", by.Message);
+            AppLog.Write("settings", ex.Message);
             return null;
         }
     }
 
-    static void Write<T>(string x, T y, JsonTypeInfo<T> @as)
+    static void Write<T>(string path, T value, JsonTypeInfo<T> typeInfo)
     {
         try
         {
             Directory.CreateDirectory(DataDir.Root);
             // The file is written beside the target and then moved over it, so an interrupted
             // write leaves the previous file intact.
-            var @do = x + ".tmp";
-            File.WriteAllText(@do, JsonSerializer.Serialize(y, @as));
-            File.Move(@do, x, overwrite: true);
+            var tempPath = path + ".tmp";
+            File.WriteAllText(tempPath, JsonSerializer.Serialize(value, typeInfo));
+            File.Move(tempPath, path, overwrite: true);
         }
-        catch (Exception by)
+        catch (Exception ex)
         {
             // Save failures are only logged. Callers are never told the settings were not written.
-            AppLog.Write("settings", by.Message);
+            AppLog.Write("settings", ex.Message);
         }
     }
 }
@@ -205,18 +205,18 @@ internal sealed class TrayIcon : IDisposable
     nint _icon;
     bool _added;
 
-    public TrayIcon(nint x, Func<bool> y, Action @as, Action by, Action @do, Action @if, Action<OverlayBackground> @in, Func<OverlayBackground> @is, Func<bool> on, Func<string> @or)
+    public TrayIcon(nint hwnd, Func<bool> overlayVisible, Action toggle, Action bind, Action exit, Action update, Action<OverlayBackground> background, Func<OverlayBackground> currentBackground, Func<bool> bound, Func<string> tip)
     {
-        _hwnd = x;
-        _overlayVisible = y;
-        _toggle = @as;
-        _bind = by;
-        _exit = @do;
-        _update = @if;
-        _background = @in;
-        _currentBackground = @is;
-        _bound = on;
-        _tip = @or;
+        _hwnd = hwnd;
+        _overlayVisible = overlayVisible;
+        _toggle = toggle;
+        _bind = bind;
+        _exit = exit;
+        _update = update;
+        _background = background;
+        _currentBackground = currentBackground;
+        _bound = bound;
+        _tip = tip;
         _icon = LoadSmallIcon();
         AddOrUpdate(Win32.NimAdd);
     }
@@ -230,8 +230,8 @@ internal sealed class TrayIcon : IDisposable
     {
         if (_added)
         {
-            var x = CreateData();
-            Win32.ShellNotifyIcon(Win32.NimDelete, ref x);
+            var data = CreateData();
+            Win32.ShellNotifyIcon(Win32.NimDelete, ref data);
             _added = false;
         }
 
@@ -242,45 +242,45 @@ internal sealed class TrayIcon : IDisposable
         }
     }
 
-    public void OnNotify(nint x)
+    public void OnNotify(nint lParam)
     {
         // The low word of lParam carries the mouse message for the tray icon.
-        var y = (uint)(x.ToInt64() & 0xffff);
-        if (y == Win32.WmLButtonDbl)
+        var mouseMessage = (uint)(lParam.ToInt64() & 0xffff);
+        if (mouseMessage == Win32.WmLButtonDbl)
         {
             _toggle();
             return;
         }
 
-        if (y == Win32.WmRButtonUp) ShowMenu();
+        if (mouseMessage == Win32.WmRButtonUp) ShowMenu();
     }
 
     void ShowMenu()
     {
-        if (!Win32.GetCursorPos(out var x)) return;
-        var y = _currentBackground();
+        if (!Win32.GetCursorPos(out var cursor)) return;
+        var background = _currentBackground();
         try
         {
             // The system menu below is used as a fallback when the custom menu reports false or
             // throws.
-            if (ChromeMenu.TryShow(_hwnd, x.X, x.Y, [
+            if (ChromeMenu.TryShow(_hwnd, cursor.X, cursor.Y, [
                 ChromeMenu.Entry.Command(Menu.Toggle, _overlayVisible() ? "隐藏" : "显示", true, ChromeMenu.Glyph.Hide),
                 ChromeMenu.Entry.Command(Menu.Bind, "绑定手机", true, ChromeMenu.Glyph.Phone),
                 ChromeMenu.Entry.Sep(),
-                ChromeMenu.Entry.Command(Menu.BgTransparent, "透明", true, ChromeMenu.Glyph.None, isChecked: y == OverlayBackground.Transparent),
-                ChromeMenu.Entry.Command(Menu.BgDark, "深色底", true, ChromeMenu.Glyph.None, isChecked: y == OverlayBackground.Dark),
-                ChromeMenu.Entry.Command(Menu.BgLight, "浅色底", true, ChromeMenu.Glyph.None, isChecked: y == OverlayBackground.Light),
+                ChromeMenu.Entry.Command(Menu.BgTransparent, "透明", true, ChromeMenu.Glyph.None, isChecked: background == OverlayBackground.Transparent),
+                ChromeMenu.Entry.Command(Menu.BgDark, "深色底", true, ChromeMenu.Glyph.None, isChecked: background == OverlayBackground.Dark),
+                ChromeMenu.Entry.Command(Menu.BgLight, "浅色底", true, ChromeMenu.Glyph.None, isChecked: background == OverlayBackground.Light),
                 ChromeMenu.Entry.Sep(),
                 ChromeMenu.Entry.Command(Menu.Update, "一键更新", true, ChromeMenu.Glyph.None),
                 ChromeMenu.Entry.Command(Menu.Exit, "退出", true, ChromeMenu.Glyph.Exit, danger: true)
             ], RunMenu)) return;
         }
-        catch (Exception @as)
+        catch (Exception ex)
         {
-            AppLog.Write("tray", @as.ToString());
+            AppLog.Write("tray", ex.ToString());
         }
 
-        ShowSystemMenu(x);
+        ShowSystemMenu(cursor);
     }
 
     void RunMenu(int command)
@@ -298,58 +298,58 @@ internal sealed class TrayIcon : IDisposable
         _ = _bound;
     }
 
-    void ShowSystemMenu(Win32.Point x)
+    void ShowSystemMenu(Win32.Point at)
     {
-        var by = Win32.CreatePopupMenu();
-        Win32.AppendMenu(by, 0, Menu.Toggle, _overlayVisible() ? "隐藏" : "显示");
-        Win32.AppendMenu(by, 0, Menu.Bind, "绑定手机");
-        Win32.AppendMenu(by, Win32.MfSeparator, 0, null);
-        var @do = _currentBackground();
-        Win32.AppendMenu(by, Flag(@do == OverlayBackground.Transparent), Menu.BgTransparent, "透明");
-        Win32.AppendMenu(by, Flag(@do == OverlayBackground.Dark), Menu.BgDark, "深色底");
-        Win32.AppendMenu(by, Flag(@do == OverlayBackground.Light), Menu.BgLight, "浅色底");
-        Win32.AppendMenu(by, Win32.MfSeparator, 0, null);
-        Win32.AppendMenu(by, 0, Menu.Update, "一键更新");
-        Win32.AppendMenu(by, 0, Menu.Exit, "退出");
+        var menu = Win32.CreatePopupMenu();
+        Win32.AppendMenu(menu, 0, Menu.Toggle, _overlayVisible() ? "隐藏" : "显示");
+        Win32.AppendMenu(menu, 0, Menu.Bind, "绑定手机");
+        Win32.AppendMenu(menu, Win32.MfSeparator, 0, null);
+        var background = _currentBackground();
+        Win32.AppendMenu(menu, Flag(background == OverlayBackground.Transparent), Menu.BgTransparent, "透明");
+        Win32.AppendMenu(menu, Flag(background == OverlayBackground.Dark), Menu.BgDark, "深色底");
+        Win32.AppendMenu(menu, Flag(background == OverlayBackground.Light), Menu.BgLight, "浅色底");
+        Win32.AppendMenu(menu, Win32.MfSeparator, 0, null);
+        Win32.AppendMenu(menu, 0, Menu.Update, "一键更新");
+        Win32.AppendMenu(menu, 0, Menu.Exit, "退出");
         // The window must be in the foreground so the popup closes when the user clicks elsewhere.
         // The posted null message afterwards lets the menu dismiss properly.
         Win32.SetForegroundWindow(_hwnd);
         // TpmReturnCmd returns the chosen id, or 0 if the menu is dismissed. RunMenu ignores 0
         // because no case matches it.
-        var @as = Win32.TrackPopupMenu(by, TpmRightButton | TpmNoNotify | TpmReturnCmd, x.X, x.Y, 0, _hwnd, nint.Zero);
-        Win32.PostMessage(_hwnd, 0, nint.Zero, nint.Zero);
-        Win32.DestroyMenu(by);
-        RunMenu(@as);
+        var chosen = Win32.TrackPopupMenu(menu, TpmRightButton | TpmNoNotify | TpmReturnCmd, at.X, at.Y, 0, _hwnd, nint.Zero);
+        Win32.PostMessage(_hwnd, Win32.WmNull, nint.Zero, nint.Zero);
+        Win32.DestroyMenu(menu);
+        RunMenu(chosen);
     }
 
-    static uint Flag(bool x)
+    static uint Flag(bool isChecked)
     {
-        return Win32.MfString | (x ? Win32.MfChecked : 0);
+        return Win32.MfString | (isChecked ? Win32.MfChecked : 0);
     }
 
-    void AddOrUpdate(uint x)
+    void AddOrUpdate(uint message)
     {
-        var y = CreateData();
-        if (Win32.ShellNotifyIcon(x, ref y))
+        var data = CreateData();
+        if (Win32.ShellNotifyIcon(message, ref data))
         {
             // Only a successful add sets this. A later modify never clears it, so Dispose knows
             // whether a delete is needed.
-            _added = x == Win32.NimAdd || _added;
+            _added = message == Win32.NimAdd || _added;
             return;
         }
 
-        if (x == Win32.NimAdd) AppLog.Write("tray", "托盘图标没有加上");
+        if (message == Win32.NimAdd) AppLog.Write("tray", "托盘图标没有加上");
     }
 
-    public void ShowBalloon(string x, string y)
+    public void ShowBalloon(string title, string text)
     {
         try
         {
             // These limits keep the title and text within the shell's fixed balloon fields, with a
             // character left for the terminator.
-            if (x.Length > 63) x = x[..63];
-            if (y.Length > 200) y = y[..200];
-            var @as = new Win32.NotifyIconBalloon
+            if (title.Length > 63) title = title[..63];
+            if (text.Length > 200) text = text[..200];
+            var balloon = new Win32.NotifyIconBalloon
             {
                 CbSize = Marshal.SizeOf<Win32.NotifyIconBalloon>(),
                 HWnd = _hwnd,
@@ -358,31 +358,30 @@ internal sealed class TrayIcon : IDisposable
                 UCallbackMessage = WmTray,
                 HIcon = _icon,
                 SzTip = Tip(),
-                SzInfoTitle = x,
-                SzInfo = y,
+                SzInfoTitle = title,
+                SzInfo = text,
                 DwInfoFlags = NiifInfo | NiifNoSound
             };
             // UID 1 and the same window address the icon created in CreateData, so this modifies
             // it rather than adding a second one.
-            Win32.ShellNotifyIconBalloon(Win32.NimModify, ref @as);
+            Win32.ShellNotifyIconBalloon(Win32.NimModify, ref balloon);
         }
-        catch (Exception @do)
+        catch (Exception ex)
         {
-            AppLog.Write("tray", @do.Message);
+            AppLog.Write("tray", ex.Message);
         }
     }
 
     string Tip()
     {
-        var x = _tip();
+        var tip = _tip();
         // 127 characters plus the terminator fill the shell's 128-character tip field.
-        if (x.Length > 127) x = x[..127];
-        return x;
+        if (tip.Length > 127) tip = tip[..127];
+        return tip;
     }
 
     Win32.NotifyIconData CreateData()
     {
-        var x = Tip();
         return new Win32.NotifyIconData
         {
             CbSize = Marshal.SizeOf<Win32.NotifyIconData>(),
@@ -391,21 +390,21 @@ internal sealed class TrayIcon : IDisposable
             UFlags = Win32.NifMessage | Win32.NifIcon | Win32.NifTip,
             UCallbackMessage = WmTray,
             HIcon = _icon,
-            SzTip = x
+            SzTip = Tip()
         };
     }
 
     static nint LoadSmallIcon()
     {
-        var x = BrandImages.TryTrayIcon();
-        if (x != nint.Zero) return x;
+        var icon = BrandImages.TryTrayIcon();
+        if (icon != nint.Zero) return icon;
 
-        var y = Environment.ProcessPath;
-        if (string.IsNullOrEmpty(y) || Win32.ExtractIconEx(y, 0, out var @as, out var by, 1) == 0) return nint.Zero;
+        var path = Environment.ProcessPath;
+        if (string.IsNullOrEmpty(path) || Win32.ExtractIconEx(path, 0, out var large, out var small, 1) == 0) return nint.Zero;
         // ExtractIconEx returns both a large and a small icon. The small one is preferred; the
         // large one is destroyed only when a different small one came back.
-        if (@as != nint.Zero && by != nint.Zero && @as != by) Win32.DestroyIcon(@as);
-        return by != nint.Zero ? by : @as;
+        if (large != nint.Zero && small != nint.Zero && large != small) Win32.DestroyIcon(large);
+        return small != nint.Zero ? small : large;
     }
 }
 
@@ -426,31 +425,31 @@ internal static class Ui
         _threadId = Environment.CurrentManagedThreadId;
     }
 
-    public static void Post(Action x)
+    public static void Post(Action action)
     {
-        Queue.Enqueue(x);
-        var y = Hwnd;
+        Queue.Enqueue(action);
+        var hwnd = Hwnd;
         // If no window handle is set yet, the action stays queued until a later Post or Drain runs
         // it. Nothing is lost.
-        if (y != nint.Zero) Win32.PostMessage(y, WmDrain, nint.Zero, nint.Zero);
+        if (hwnd != nint.Zero) Win32.PostMessage(hwnd, WmDrain, nint.Zero, nint.Zero);
     }
 
-    public static Task<T> InvokeAsync<T>(Func<T> x)
+    public static Task<T> InvokeAsync<T>(Func<T> func)
     {
         // Runs inline only on the bound UI thread. Before BindThread sets _threadId, it is 0, so
         // every call is queued instead. Continuations run asynchronously so an awaiting caller
         // does not resume inside Drain on the UI thread.
-        if (Environment.CurrentManagedThreadId == _threadId && _threadId != 0) return Task.FromResult(x());
+        if (Environment.CurrentManagedThreadId == _threadId && _threadId != 0) return Task.FromResult(func());
         var done = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
         Post(() =>
         {
             try
             {
-                done.SetResult(x());
+                done.SetResult(func());
             }
-            catch (Exception y)
+            catch (Exception ex)
             {
-                done.SetException(y);
+                done.SetException(ex);
             }
         });
         return done.Task;
@@ -460,14 +459,14 @@ internal static class Ui
     {
         // Actions queued while draining also run in this loop. A throwing action is logged and the
         // rest still run.
-        while (Queue.TryDequeue(out var x))
+        while (Queue.TryDequeue(out var action))
             try
             {
-                x();
+                action();
             }
-            catch (Exception y)
+            catch (Exception ex)
             {
-                AppLog.Write("error", y.ToString());
+                AppLog.Write("error", ex.ToString());
             }
     }
 }
