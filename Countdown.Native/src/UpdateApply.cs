@@ -82,8 +82,8 @@ internal static class UpdateApply
         {
             // That exact text marks a commit whose rollback also failed. It is the only commit
             // failure reported with false, matching the restore failure below.
-            var partial = ex.Message != "更新失败，请退出后重新解压安装包覆盖。";
-            return UpdateApplyOutcome.Fail(ex.Message, partial);
+            var intact = ex.Message != "更新失败，请退出后重新解压安装包覆盖。";
+            return UpdateApplyOutcome.Fail(ex.Message, intact);
         }
 
         try
@@ -100,9 +100,9 @@ internal static class UpdateApply
                 RestoreCommitted(staged);
                 return UpdateApplyOutcome.Fail("无法启动更新程序。当前版本未改动。", true);
             }
-            catch (Exception restore)
+            catch (Exception restoreError)
             {
-                AppLog.Write("update", restore.ToString());
+                AppLog.Write("update", restoreError.ToString());
                 return UpdateApplyOutcome.Fail("更新失败，请退出后重新解压安装包覆盖。", false);
             }
         }

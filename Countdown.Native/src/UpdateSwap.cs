@@ -78,9 +78,9 @@ internal static class UpdateSwap
             {
                 Rollback(staged);
             }
-            catch (Exception rollback)
+            catch (Exception rollbackError)
             {
-                AppLog.Write("update", rollback.ToString());
+                AppLog.Write("update", rollbackError.ToString());
                 throw new UpdateException("更新失败，请退出后重新解压安装包覆盖。");
             }
 
