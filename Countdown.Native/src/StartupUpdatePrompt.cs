@@ -16,7 +16,7 @@ internal readonly record struct StartupUpdateReport(
 /// </summary>
 internal static class StartupUpdate
 {
-    public static bool ShouldCheck(bool active) => !active;
+    public static bool ShouldCheck(bool smoke) => !smoke;
 
     /// <summary>
     /// Only the Available branch sets an update button. Every other outcome leaves it null, so
@@ -169,8 +169,8 @@ internal sealed class StartupUpdatePrompt
     private int _dpi = 96;
     private IntPtr _hwnd;
     private IntPtr _label;
-    private IntPtr _update;
-    private IntPtr _dismiss;
+    private IntPtr _updateButton;
+    private IntPtr _dismissButton;
     private IntPtr _font;
     private Action? _onUpdate;
     private Action? _onDismiss;
@@ -184,17 +184,15 @@ internal sealed class StartupUpdatePrompt
     /// </summary>
     public void Show(StartupUpdateReport report, Action update, Action dismissed)
     {
-        Action onUpdate = update;
-        Action onDismiss = dismissed;
         _onUpdate = () =>
         {
             Hide();
-            onUpdate();
+            update();
         };
         _onDismiss = () =>
         {
             Hide();
-            onDismiss();
+            dismissed();
         };
         _offer = report.OfferUpdate;
         try
@@ -210,16 +208,16 @@ internal sealed class StartupUpdatePrompt
             {
                 Win32.SetWindowText(_label, report.Title + "\n" + report.Body);
             }
-            if (_update != IntPtr.Zero)
+            if (_updateButton != IntPtr.Zero)
             {
-                Win32.SetWindowText(_update, string.IsNullOrEmpty(report.UpdateButton) ? "一键更新" : report.UpdateButton);
+                Win32.SetWindowText(_updateButton, string.IsNullOrEmpty(report.UpdateButton) ? "一键更新" : report.UpdateButton);
                 // The update button is visible only when the report offers an update, and Proc
                 // also ignores its click otherwise.
-                Win32.ShowWindow(_update, _offer ? Win32.Show : Win32.Hide);
+                Win32.ShowWindow(_updateButton, _offer ? Win32.Show : Win32.Hide);
             }
-            if (_dismiss != IntPtr.Zero)
+            if (_dismissButton != IntPtr.Zero)
             {
-                Win32.SetWindowText(_dismiss, string.IsNullOrEmpty(report.DismissButton) ? "知道了" : report.DismissButton);
+                Win32.SetWindowText(_dismissButton, string.IsNullOrEmpty(report.DismissButton) ? "知道了" : report.DismissButton);
             }
             Layout();
             PlaceWithoutActivating();
@@ -305,16 +303,16 @@ internal sealed class StartupUpdatePrompt
         int pad = _dpi * 18 / 96;
         _label = Child("STATIC", string.Empty, pad, pad, Math.Max(40, width - pad * 2),
             Math.Max(40, height - _dpi * 88 / 96), LabelStyle, 0);
-        _update = Child("BUTTON", "一键更新", 0, 0, 10, 10, ButtonStyle, CmdUpdate);
-        _dismiss = Child("BUTTON", "知道了", 0, 0, 10, 10, ButtonStyle, CmdDismiss);
+        _updateButton = Child("BUTTON", "一键更新", 0, 0, 10, 10, ButtonStyle, CmdUpdate);
+        _dismissButton = Child("BUTTON", "知道了", 0, 0, 10, 10, ButtonStyle, CmdDismiss);
         ApplyFont(_label);
-        ApplyFont(_update);
-        ApplyFont(_dismiss);
+        ApplyFont(_updateButton);
+        ApplyFont(_dismissButton);
     }
 
-    private IntPtr Child(string kind, string text, int x, int y, int width, int height, int style, int id)
+    private IntPtr Child(string className, string text, int x, int y, int width, int height, int style, int id)
     {
-        return Win32.CreateWindowEx(0, kind, text, Win32.WsChild | Win32.WsVisible | style,
+        return Win32.CreateWindowEx(0, className, text, Win32.WsChild | Win32.WsVisible | style,
             x, y, width, height, _hwnd, new IntPtr(id), Win32.Instance, IntPtr.Zero);
     }
 
@@ -340,14 +338,14 @@ internal sealed class StartupUpdatePrompt
         // closer to the edge than the margin.
         int right = Math.Max(margin, client.Width - margin - buttonWidth);
         int bottom = Math.Max(margin, client.Height - margin - buttonHeight);
-        if (_dismiss != IntPtr.Zero)
+        if (_dismissButton != IntPtr.Zero)
         {
-            Win32.MoveWindow(_dismiss, right, bottom, buttonWidth, buttonHeight, true);
+            Win32.MoveWindow(_dismissButton, right, bottom, buttonWidth, buttonHeight, true);
         }
-        if (_update != IntPtr.Zero)
+        if (_updateButton != IntPtr.Zero)
         {
             int x = Math.Max(margin, right - gap - buttonWidth);
-            Win32.MoveWindow(_update, x, bottom, buttonWidth, buttonHeight, true);
+            Win32.MoveWindow(_updateButton, x, bottom, buttonWidth, buttonHeight, true);
         }
         if (_label != IntPtr.Zero)
         {
@@ -422,7 +420,7 @@ internal sealed class StartupUpdatePrompt
         {
             // A transparent text background with the window-colour brush lets the label match the
             // card background.
-            Win32.SetBkMode(wParam, 1);
+            Win32.SetBkMode(wParam, Win32.BkTransparent);
             return Win32.GetSysColorBrush(ColorWindow);
         }
         return Win32.DefWindowProc(hwnd, msg, wParam, lParam);

@@ -215,8 +215,7 @@ internal sealed class TrayUpdateController
         // cancel, means the run stopped earlier.
         var launch = prepared != null && plan != null && message == null;
         var helper = prepared?.HelperExe;
-        var planPath = plan;
-        Ui.Post(() => Finish(launch, helper, planPath, message, error));
+        Ui.Post(() => Finish(launch, helper, plan, message, error));
     }
 
     private void Finish(bool launch, string? helper, string? plan,

@@ -99,7 +99,7 @@ internal sealed class UpdateStatusWindow
 
         if (!_classReady)
         {
-            var window = new Win32.WndClass
+            var windowClass = new Win32.WndClass
             {
                 Style = Win32.CsHredraw | Win32.CsVredraw,
                 LpfnWndProc = Thunk,
@@ -108,7 +108,7 @@ internal sealed class UpdateStatusWindow
                 HbrBackground = new IntPtr(Win32.ColorWindow + 1),
                 LpszClassName = "4018Update"
             };
-            Win32.RegisterClass(ref window);
+            Win32.RegisterClass(ref windowClass);
             _classReady = true;
         }
 
@@ -163,8 +163,7 @@ internal sealed class UpdateStatusWindow
             return;
         }
 
-        var anchor = new Win32.Point();
-        if (!Win32.GetCursorPos(out anchor))
+        if (!Win32.GetCursorPos(out var anchor))
         {
             anchor = new Win32.Point { X = 200, Y = 200 };
         }
@@ -191,10 +190,10 @@ internal sealed class UpdateStatusWindow
 
                 Hide();
                 return IntPtr.Zero;
-            // Transparent mode (1) plus the window brush makes the label match the window
+            // Transparent mode plus the window brush makes the label match the window
             // background.
             case Win32.WmCtlColorStatic:
-                Win32.SetBkMode(wParam, 1);
+                Win32.SetBkMode(wParam, Win32.BkTransparent);
                 return Win32.GetSysColorBrush(Win32.ColorWindow);
             default:
                 return Win32.DefWindowProc(hwnd, message, wParam, lParam);
