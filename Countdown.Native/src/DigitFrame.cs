@@ -29,36 +29,36 @@ internal sealed class DigitFrame(int width, int height, byte[] premultiplied)
         string text,
         OverlayBackground background,
         float fontSize,
-        bool transparent,
+        bool urgent,
         float captionRise)
     {
-        return Render(text, background, fontSize, transparent, captionRise, CaptionPaint.Still);
+        return Render(text, background, fontSize, urgent, captionRise, CaptionPaint.Still);
     }
 
-    /// 带字级 CaptionPaint 的渲染. transparent 时不播放字级动画, 只用 captionRise.
+    /// 带字级 CaptionPaint 的渲染. urgent 时不播放字级动画, 只用 captionRise.
     public static DigitFrame Render(
         string text,
         OverlayBackground background,
         float fontSize,
-        bool transparent,
+        bool urgent,
         float captionRise,
         CaptionPaint paint)
     {
         GdiPlus.Ensure();
         text = string.IsNullOrEmpty(text) ? "00:00" : text;
         fontSize = Math.Clamp(fontSize, 28f, 240f);
-        float rise = transparent ? Math.Clamp(captionRise, 0f, 1f) : 0f;
+        float rise = urgent ? Math.Clamp(captionRise, 0f, 1f) : 0f;
 
-        bool active = paint.Active && !transparent;
+        bool active = paint.Active && !urgent;
         // A scale of zero or below counts as 1. Any other value is clamped to 0.5..1.4.
         float motion = active && paint.Scale > 0f ? Math.Clamp(paint.Scale, 0.5f, 1.4f) : 1f;
         // With LockScale, the canvas is measured at a fixed 1.08× whatever the current scale is,
         // so breathe changes only the glyph, not the frame size.
         float layoutScale = active && paint.LockScale ? 1.08f : motion;
-        // A transparent frame grows its glyph up to 6% with rise. Its layout size stays fixed at
+        // An urgent frame grows its glyph up to 6% with rise. Its layout size stays fixed at
         // 1.06×, the size at rise 1, so the canvas does not change while the glyph grows.
-        float glyphSize = transparent ? fontSize * (1f + 0.06f * rise) : fontSize * motion;
-        float layoutSize = transparent ? fontSize * 1.06f : fontSize * layoutScale;
+        float glyphSize = urgent ? fontSize * (1f + 0.06f * rise) : fontSize * motion;
+        float layoutSize = urgent ? fontSize * 1.06f : fontSize * layoutScale;
         float opacity = active ? Math.Clamp(paint.Opacity, 0f, 1f) : 1f;
         float paintRise = active ? Math.Clamp(paint.Rise, 0f, 1f) : 0f;
         // An alert value of -1 means no alert colouring. Any value of 0 or above is clamped to
@@ -73,25 +73,25 @@ internal sealed class DigitFrame(int width, int height, byte[] premultiplied)
         try
         {
             GdiPlus.Check(GdiPlus.GdipAddPathString(path, text, text.Length, family, 1, glyphSize, ref bounds, format));
-            GdiPlus.RectF wb = default;
-            GdiPlus.Check(GdiPlus.GdipGetPathWorldBounds(path, ref wb, IntPtr.Zero, IntPtr.Zero));
+            GdiPlus.RectF glyphBounds = default;
+            GdiPlus.Check(GdiPlus.GdipGetPathWorldBounds(path, ref glyphBounds, IntPtr.Zero, IntPtr.Zero));
             // An empty outline falls back to "00:00" once. If "00:00" is empty too, the exception
             // is thrown, so this recursion is at most one level deep.
-            if (wb.Width < 1 || wb.Height < 1)
+            if (glyphBounds.Width < 1 || glyphBounds.Height < 1)
             {
                 // 轮廓为空时退回 "00:00"; 连它也为空才报错.
                 if (!string.Equals(text, "00:00", StringComparison.Ordinal))
-                    return Render("00:00", background, fontSize, transparent, captionRise, paint);
+                    return Render("00:00", background, fontSize, urgent, captionRise, paint);
                 throw new InvalidOperationException("数字轮廓为空");
             }
 
             // 锁定缩放或文本含数字时, 画布尺寸按全 '0' 的文本量, 避免随数字抖动.
-            var metricText = DigitFrame.Canonical(text);
-            var drawBounds = wb;
+            var metricText = Canonical(text);
+            var drawBounds = glyphBounds;
             // Canonical differs from text whenever the text holds a non-zero digit. Frames for
-            // "10:00" and "11:11" therefore get the same size, measured from "00:00". A transparent
+            // "10:00" and "11:11" therefore get the same size, measured from "00:00". An urgent
             // frame is always measured at its fixed layout size, so rise does not resize it.
-            if (transparent || (active && paint.LockScale) || !string.Equals(metricText, text, StringComparison.Ordinal))
+            if (urgent || (active && paint.LockScale) || !string.Equals(metricText, text, StringComparison.Ordinal))
             {
                 var metric = Measure(family, format, metricText, layoutSize);
                 if (metric.Width >= 1 && metric.Height >= 1) drawBounds = metric;
@@ -113,30 +113,30 @@ internal sealed class DigitFrame(int width, int height, byte[] premultiplied)
             // The cushion is cut so the buffer never exceeds 1200 rows. For example, a height of
             // 1150 with a cushion of 60 leaves a cushion of 50.
             if (height + cushion > 1200) cushion = Math.Max(0, 1200 - height);
-            int buffer = height + cushion;
+            int bufferHeight = height + cushion;
 
-            var bitmap = GdiPlus.CreateBitmap(width, buffer);
+            var bitmap = GdiPlus.CreateBitmap(width, bufferHeight);
             try
             {
                 var graphics = GdiPlus.GraphicsFrom(bitmap);
                 try
                 {
-                    GdiPlus.Check(GdiPlus.GdipSetSmoothingMode(graphics, 4)); // 抗锯齿
+                    GdiPlus.Check(GdiPlus.GdipSetSmoothingMode(graphics, GdiPlus.SmoothingModeAntiAlias));
                     GdiPlus.Check(GdiPlus.GdipSetPixelOffsetMode(graphics, 2));
                     // Clearing to 0 leaves every pixel outside the plate and glyph at alpha 0. The
                     // border checks in Probe rely on this.
                     GdiPlus.Check(GdiPlus.GdipGraphicsClear(graphics, 0));
                     GdiPlus.Check(GdiPlus.GdipResetWorldTransform(graphics));
 
-                    if (!shadowed) DrawPlate(graphics, width, buffer, background, fontSize);
+                    if (!shadowed) DrawPlate(graphics, width, bufferHeight, background, fontSize);
 
                     // 按实际轮廓在不含预留区的画布里居中, 再按上扬程度下移.
-                    float dx = (width - wb.Width) / 2f - wb.X;
+                    float dx = (width - glyphBounds.Width) / 2f - glyphBounds.X;
                     // The glyph is centred in the top `height` rows and then pushed down by the
                     // unused part of the cushion. With rise 0 it sits at the bottom of the buffer;
                     // with rise 1 it sits at the top. For example, cushion 12 and rise 0.25 move
                     // it down 9 pixels.
-                    float dy = (height - wb.Height) / 2f - wb.Y
+                    float dy = (height - glyphBounds.Height) / 2f - glyphBounds.Y
                                + cushion * (1f - paintRise);
 
                     uint fill = GlyphFill(background, rise, alert);
@@ -165,23 +165,23 @@ internal sealed class DigitFrame(int width, int height, byte[] premultiplied)
                 }
                 finally { GdiPlus.DeleteGraphics(graphics); }
 
-                byte[] sRGBA = ReadPixels(bitmap, width, buffer);
+                byte[] pixels = ReadPixels(bitmap, width, bufferHeight);
                 // The shadow is added to straight-alpha pixels, before the premultiply loop below.
                 // It runs only for the transparent background, the only case where pad is above
                 // zero.
-                if (pad > 0) DigitInk.AddShadow(sRGBA, width, buffer, pad, dropOff, dropOff);
+                if (pad > 0) DigitInk.AddShadow(pixels, width, bufferHeight, pad, dropOff, dropOff);
 
                 // 颜色通道按 alpha 预乘.
-                for (int k = 0; k < sRGBA.Length; k += 4)
+                for (int k = 0; k < pixels.Length; k += 4)
                 {
-                    byte a = sRGBA[k + 3];
+                    byte a = pixels[k + 3];
                     // Integer premultiply truncates toward zero. For example, channel 200 at alpha
                     // 128 gives 200*128/255 = 100.
-                    sRGBA[k] = (byte)(sRGBA[k] * a / 255);
-                    sRGBA[k + 1] = (byte)(sRGBA[k + 1] * a / 255);
-                    sRGBA[k + 2] = (byte)(sRGBA[k + 2] * a / 255);
+                    pixels[k] = (byte)(pixels[k] * a / 255);
+                    pixels[k + 1] = (byte)(pixels[k + 1] * a / 255);
+                    pixels[k + 2] = (byte)(pixels[k + 2] * a / 255);
                 }
-                return new DigitFrame(width, buffer, sRGBA);
+                return new DigitFrame(width, bufferHeight, pixels);
             }
             finally { GdiPlus.DisposeImage(bitmap); }
         }
@@ -214,11 +214,12 @@ internal sealed class DigitFrame(int width, int height, byte[] premultiplied)
         ? Lerp(0xFF7F1D1Du, 0xFF9A3412u, alert)
         : 0xF01C1917u;
 
-    /// 把颜色的 alpha 乘以 f.
-    static uint WithOpacity(uint argb, float f)
+    /// 把颜色的 alpha 乘以 opacity.
+    static uint WithOpacity(uint argb, float opacity)
     {
-        // For example, alpha 0xF0 (240) at f = 0.5 becomes 120. The RGB bits are kept as they are.
-        int a = (int)Math.Round((argb >> 24 & 0xFF) * Math.Clamp(f, 0f, 1f));
+        // For example, alpha 0xF0 (240) at opacity 0.5 becomes 120. The RGB bits are kept as they
+        // are.
+        int a = (int)Math.Round((argb >> 24 & 0xFF) * Math.Clamp(opacity, 0f, 1f));
         return (argb & 0x00FFFFFFu) | ((uint)Math.Clamp(a, 0, 255) << 24);
     }
 
@@ -253,9 +254,9 @@ internal sealed class DigitFrame(int width, int height, byte[] premultiplied)
             var bounds = new GdiPlus.RectF { X = 0, Y = 0, Width = 4000, Height = 1200 };
             GdiPlus.Check(GdiPlus.GdipAddPathString(path, text, text.Length,
                                                 family, 1, fontSize, ref bounds, format));
-            GdiPlus.RectF wb = default;
-            GdiPlus.Check(GdiPlus.GdipGetPathWorldBounds(path, ref wb, IntPtr.Zero, IntPtr.Zero));
-            return wb;
+            GdiPlus.RectF glyphBounds = default;
+            GdiPlus.Check(GdiPlus.GdipGetPathWorldBounds(path, ref glyphBounds, IntPtr.Zero, IntPtr.Zero));
+            return glyphBounds;
         }
         finally { GdiPlus.DeletePath(path); }
     }
@@ -333,12 +334,12 @@ internal sealed class DigitFrame(int width, int height, byte[] premultiplied)
         int border = frame.BorderAlphaMax();
         double ratio = frame.TransparentRatio();
         int opaque = frame.OpaqueCount();
-        int ring = DigitInk.ShadowCount(frame.Premultiplied, 12, 210);
+        int shadow = DigitInk.ShadowCount(frame.Premultiplied, 12, 210);
         Console.WriteLine($"transparent {frame.Width}x{frame.Height} borderAlphaMax={border} " +
-                          $"transparentRatio={ratio:0.000} opaque={opaque} shadow={ring}");
+                          $"transparentRatio={ratio:0.000} opaque={opaque} shadow={shadow}");
         // All edge pixels must be fully clear. At least a quarter of the pixels must be clear, and
         // the ink and shadow must exceed the minimum counts.
-        if (border != 0 || ratio < 0.25 || opaque < 80 || ring < 24)
+        if (border != 0 || ratio < 0.25 || opaque < 80 || shadow < 24)
         {
             Console.Error.WriteLine("transparent-fail");
             return 1;
@@ -378,21 +379,21 @@ internal sealed class DigitFrame(int width, int height, byte[] premultiplied)
         int solidRows = 0;
         int darkRows = 0;
         int splitRows = 0;
-        int single = 0;
+        int singleRows = 0;
         for (int i = 0; i < frame.Height; i++)
         {
             var ink = DigitInk.AnalyzeRow(frame.Premultiplied, frame.Width, i, 220);
             if (ink.DarkCenteredRuns > 0) darkRows++;
             if (ink.Runs == 2 && ink.SolidLightRuns == 2) solidRows++;
-            if (ink.Runs == 1 && ink.SolidLightRuns == 1) single++;
+            if (ink.Runs == 1 && ink.SolidLightRuns == 1) singleRows++;
             if (ink.Runs >= 2) splitRows++;
         }
         Console.WriteLine($"{text} {frame.Width}x{frame.Height} solidRows={solidRows} " +
-                          $"singleRows={single} splitRows={splitRows} darkRows={darkRows}");
+                          $"singleRows={singleRows} splitRows={splitRows} darkRows={darkRows}");
         if (darkRows != 0) return false;
         // '0' needs at least one row with two solid runs. '1' needs at least three single-run
         // rows, and no more split rows than single-run rows.
-        return wide ? solidRows >= 1 : single >= 3 && splitRows <= single;
+        return wide ? solidRows >= 1 : singleRows >= 3 && splitRows <= singleRows;
     }
 
     /// 检查能否从本进程文件取出图标, 取到的图标随即释放.
@@ -414,7 +415,7 @@ internal sealed class DigitFrame(int width, int height, byte[] premultiplied)
         var rect = new GdiPlus.GpRect { X = 0, Y = 0, Width = width, Height = height };
         GdiPlus.BitmapData data = default;
         GdiPlus.Check(GdiPlus.GdipBitmapLockBits(bitmap, ref rect,
-            1u /* 只读 */, 0x26200A /* 32bpp ARGB */, ref data));
+            1u /* 只读 */, GdiPlus.Format32bppArgb, ref data));
         try
         {
             int stride = data.Stride;
