@@ -3,7 +3,7 @@ namespace Countdown.Native;
 internal static class AppLog
 {
     private static readonly object Gate = new();
-    public static void Write(string class_name, string message)
+    public static void Write(string category, string message)
     {
         // Any failure, including I/O errors, is swallowed so logging never throws to callers.
         try
@@ -13,7 +13,7 @@ internal static class AppLog
             lock (Gate)
             {
                 Directory.CreateDirectory(directory);
-                File.AppendAllText(Path.Combine(directory, $"countdown-{DateTime.Now:yyyyMMdd}.log"), $"{DateTimeOffset.Now:yyyy-MM-dd HH:mm:ss.fff}\t{class_name}\t{message}\r\n");
+                File.AppendAllText(Path.Combine(directory, $"countdown-{DateTime.Now:yyyyMMdd}.log"), $"{DateTimeOffset.Now:yyyy-MM-dd HH:mm:ss.fff}\t{category}\t{message}\r\n");
             }
         }
         catch
