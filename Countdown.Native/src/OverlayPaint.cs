@@ -467,8 +467,8 @@ public readonly struct RowInk
 }
 
 /// <summary>
-/// Pixel buffers here are 4 bytes per pixel with alpha at offset 3. They are stored column-major:
-/// pixel (x, y) starts at byte (x × height + y) × 4.
+/// Pixel buffers here are 4 bytes per pixel with alpha at offset 3. They are stored row-major:
+/// pixel (x, y) starts at byte (y × width + x) × 4.
 /// </summary>
 public static class DigitInk
 {
@@ -476,35 +476,35 @@ public static class DigitInk
     /// Adds a blurred black drop shadow, offset by (ox, oy), under whatever is already drawn.
     /// Nearly opaque pixels are left as they are.
     /// </summary>
-    public static void AddShadow(byte[] bits, int height, int width, int radius, int oy = 0, int ox = 0)
+    public static void AddShadow(byte[] bits, int width, int height, int radius, int ox = 0, int oy = 0)
     {
         // Bad sizes, a nonpositive radius, or a short buffer make this a no-op.
-        if (radius < 1 || height < 1 || width < 1 || bits.Length < height * width * 4)
+        if (radius < 1 || width < 1 || height < 1 || bits.Length < width * height * 4)
             return;
-        int pixels = height * width;
+        int pixels = width * height;
         var plain = new int[pixels];
-        int sy;
         int sx;
-        int y;
+        int sy;
         int x;
+        int y;
         int index;
         var source = plain;
         // 源在 (x,y) 时由它兜起来的 alpha，就是直接用 (x-ox,y-oy) 处的字形去模糊。
-        for (x = 0; x < width; x++)
+        for (y = 0; y < height; y++)
         {
-            sx = x - ox;
-            if (sx < 0 || sx >= width)
+            sy = y - oy;
+            if (sy < 0 || sy >= height)
                 continue;
-            for (y = 0; y < height; y++)
+            for (x = 0; x < width; x++)
             {
-                sy = y - oy;
+                sx = x - ox;
                 // Source pixels shifted in from outside the buffer stay 0, so the edges cast no
                 // shadow.
-                if (sy >= 0 && sy < height)
-                    plain[x * height + y] = bits[(sx * height + sy) * 4 + 3];
+                if (sx >= 0 && sx < width)
+                    plain[y * width + x] = bits[(sy * width + sx) * 4 + 3];
             }
         }
-        var blurred = BoxBlur(source, height, width, radius);
+        var blurred = BoxBlur(source, width, height, radius);
         for (index = 0; index < pixels; index++)
         {
             int o = index * 4;
@@ -533,59 +533,59 @@ public static class DigitInk
     }
 
     /// <summary>
-    /// A separable box blur: a vertical pass, then a horizontal pass. Each uses a running sum, so
+    /// A separable box blur: a horizontal pass, then a vertical pass. Each uses a running sum, so
     /// the cost does not grow with the radius. Edge pixels are repeated past the border.
     /// </summary>
-    static int[] BoxBlur(int[] source, int height, int width, int radius)
+    static int[] BoxBlur(int[] source, int width, int height, int radius)
     {
         var first = new int[source.Length];
         var output = new int[source.Length];
         // Integer division truncates. With radius 2 the span is 5, and each output averages a 5×5
         // window.
         int span = radius * 2 + 1;
-        int x;
         int y;
+        int x;
         int sum;
         int next;
-        for (x = 0; x < width; x++)
-        {
-            int column = x * height;
-            sum = 0;
-            for (y = -radius; y <= radius; y++)
-                sum += source[column + Clamp(y, height)];
-            for (y = 0; y < height; y++)
-            {
-                first[column + y] = sum / span;
-                // Slides the window one step: the pixel entering below is added and the pixel
-                // leaving above is removed.
-                sum += source[column + Clamp(y + radius + 1, height)] - source[column + Clamp(y - radius, height)];
-            }
-        }
         for (y = 0; y < height; y++)
         {
+            int row = y * width;
             sum = 0;
             for (x = -radius; x <= radius; x++)
-                sum += first[Clamp(x, width) * height + y];
+                sum += source[row + Clamp(x, width)];
             for (x = 0; x < width; x++)
             {
-                output[x * height + y] = sum / span;
-                next = Clamp(x + radius + 1, width) * height + y;
-                sum += first[next] - first[Clamp(x - radius, width) * height + y];
+                first[row + x] = sum / span;
+                // Slides the window one step: the pixel entering on the right is added and the
+                // pixel leaving on the left is removed.
+                sum += source[row + Clamp(x + radius + 1, width)] - source[row + Clamp(x - radius, width)];
+            }
+        }
+        for (x = 0; x < width; x++)
+        {
+            sum = 0;
+            for (y = -radius; y <= radius; y++)
+                sum += first[Clamp(y, height) * width + x];
+            for (y = 0; y < height; y++)
+            {
+                output[y * width + x] = sum / span;
+                next = Clamp(y + radius + 1, height) * width + x;
+                sum += first[next] - first[Clamp(y - radius, height) * width + x];
             }
         }
         return output;
     }
 
     /// <summary>
-    /// Pins a value into 0..value2−1. value2 must be at least 1.
+    /// Pins a value into 0..count−1. count must be at least 1.
     /// </summary>
-    static int Clamp(int value, int value2)
+    static int Clamp(int value, int count)
     {
         if (value < 0)
             return 0;
-        if (value < value2)
+        if (value < count)
             return value;
-        return value2 - 1;
+        return count - 1;
     }
 
     /// <summary>
@@ -605,33 +605,33 @@ public static class DigitInk
     }
 
     /// <summary>
-    /// Walks the height pixels stored for one column index and groups consecutive pixels with alpha
-    /// at or above minimum into runs. Each run is classified by the lightness of its middle half.
+    /// Walks the width pixels of one row and groups consecutive pixels with alpha at or above
+    /// minimum into runs. Each run is classified by the lightness of its middle half.
     /// </summary>
-    public static RowInk AnalyzeRow(ReadOnlySpan<byte> bits, int height, int column, byte minimum = 220)
+    public static RowInk AnalyzeRow(ReadOnlySpan<byte> bits, int width, int row, byte minimum = 220)
     {
         // A long product keeps the bounds check from overflowing. Out-of-range input yields all
         // zeros.
-        if (height < 1 || column < 0 || (long)(column + 1) * height * 4 > bits.Length)
+        if (width < 1 || row < 0 || (long)(row + 1) * width * 4 > bits.Length)
             return default;
         int runs = 0;
         int light = 0;
         int center = 0;
         int start = -1;
-        // The extra step at row == height acts as a sentinel, closing a run that reaches the last
+        // The extra step at x == width acts as a sentinel, closing a run that reaches the last
         // pixel.
-        for (int row = 0; row <= height; row++)
+        for (int x = 0; x <= width; x++)
         {
-            bool ink = row < height && bits[(column * height + row) * 4 + 3] >= minimum;
+            bool ink = x < width && bits[(row * width + x) * 4 + 3] >= minimum;
             if (ink)
             {
                 if (start < 0)
-                    start = row;
+                    start = x;
                 continue;
             }
             if (start < 0)
                 continue;
-            int size = row - start;
+            int size = x - start;
             runs++;
             bool lit = false;
             bool dark = true;
@@ -643,7 +643,7 @@ public static class DigitInk
                 to = from + 1;
             for (int sample = from; sample < to && sample < start + size; sample++)
             {
-                int luma = Luma(bits, height, sample, column);
+                int luma = Luma(bits, width, sample, row);
                 if (luma >= 180)
                 {
                     lit = true;
@@ -668,9 +668,9 @@ public static class DigitInk
     /// Un-premultiplies by alpha, then weights the channels in B, G, R byte order. Fully
     /// transparent pixels read as 0.
     /// </summary>
-    public static int Luma(ReadOnlySpan<byte> bits, int height, int row, int column)
+    public static int Luma(ReadOnlySpan<byte> bits, int width, int x, int y)
     {
-        int o = (column * height + row) * 4;
+        int o = (y * width + x) * 4;
         byte a = bits[o + 3];
         if (a == 0)
             return 0;

@@ -271,22 +271,22 @@ public class JsonFilesTests
 
 public class DigitInkTests
 {
-    /// <summary>Column-major buffer: pixel (x, y) starts at byte (x × height + y) × 4.</summary>
-    static byte[] Pixels(int height, int width, byte alpha, byte gray = 255)
+    /// <summary>Row-major buffer: pixel (x, y) starts at byte (y × width + x) × 4.</summary>
+    static byte[] Pixels(int width, int height, byte alpha, byte gray = 255)
     {
-        var bits = new byte[height * width * 4];
+        var bits = new byte[width * height * 4];
         for (int i = 0; i < bits.Length; i += 4)
             (bits[i], bits[i + 1], bits[i + 2], bits[i + 3]) = (gray, gray, gray, alpha);
         return bits;
     }
 
-    static void Set(byte[] bits, int height, int x, int y, byte gray, byte alpha)
+    static void Set(byte[] bits, int width, int x, int y, byte gray, byte alpha)
     {
-        int o = (x * height + y) * 4;
+        int o = (y * width + x) * 4;
         (bits[o], bits[o + 1], bits[o + 2], bits[o + 3]) = (gray, gray, gray, alpha);
     }
 
-    static byte Alpha(byte[] bits, int height, int x, int y) => bits[(x * height + y) * 4 + 3];
+    static byte Alpha(byte[] bits, int width, int x, int y) => bits[(y * width + x) * 4 + 3];
 
     [Fact]
     public void ShadowIgnoresBadArguments()
@@ -307,8 +307,8 @@ public class DigitInkTests
         Set(bits, 7, 3, 3, 255, 255);
         DigitInk.AddShadow(bits, 7, 7, 1);
         // One opaque pixel blurs to 255/3/3 = 28 beside it, and 28 × 3/5 = 16. Bytes 68..71 are the
-        // colour of pixel (2, 3).
-        Assert.Equal(16, Alpha(bits, 7, 2, 3));
+        // colour of pixel (3, 2).
+        Assert.Equal(16, Alpha(bits, 7, 3, 2));
         Assert.Equal(new byte[] { 0, 0, 0 }, bits[68..71]);
         Assert.Equal(255, Alpha(bits, 7, 3, 3));
         Assert.Equal(0, Alpha(bits, 7, 0, 0));
@@ -319,7 +319,7 @@ public class DigitInkTests
     {
         var bits = Pixels(7, 7, 0);
         Set(bits, 7, 2, 2, 255, 255);
-        DigitInk.AddShadow(bits, 7, 7, 1, oy: 2, ox: 2);
+        DigitInk.AddShadow(bits, 7, 7, 1, ox: 2, oy: 2);
         Assert.Equal(16, Alpha(bits, 7, 4, 4));
         Assert.Equal(0, Alpha(bits, 7, 1, 1));
     }
@@ -339,7 +339,7 @@ public class DigitInkTests
     {
         var bits = Pixels(3, 3, 0);
         Set(bits, 3, 1, 1, 255, 255);
-        Set(bits, 3, 0, 1, 200, 200);
+        Set(bits, 3, 1, 0, 200, 200);
         DigitInk.AddShadow(bits, 3, 3, 1);
         Assert.Equal(new byte[] { 200, 200, 200, 200 }, bits[4..8]);
     }
@@ -355,7 +355,7 @@ public class DigitInkTests
     public void LumaUnpremultipliesAndReadsClearAsZero()
     {
         var bits = Pixels(2, 1, 128, 128);
-        Set(bits, 2, 0, 1, 0, 0);
+        Set(bits, 2, 1, 0, 0, 0);
         Assert.Equal(255, DigitInk.Luma(bits, 2, 0, 0));
         Assert.Equal(0, DigitInk.Luma(bits, 2, 1, 0));
     }
@@ -364,9 +364,9 @@ public class DigitInkTests
     public void AnalyzeRowCountsLightRunsIncludingOneAtTheEnd()
     {
         var bits = Pixels(10, 1, 0);
-        foreach (var y in new[] { 1, 2, 3, 7, 8, 9 })
-            Set(bits, 10, 0, y, 255, 255);
-        Set(bits, 10, 0, 5, 255, 219);
+        foreach (var x in new[] { 1, 2, 3, 7, 8, 9 })
+            Set(bits, 10, x, 0, 255, 255);
+        Set(bits, 10, 5, 0, 255, 219);
         var ink = DigitInk.AnalyzeRow(bits, 10, 0);
         Assert.Equal((2, 2, 0), (ink.Runs, ink.SolidLightRuns, ink.DarkCenteredRuns));
     }
@@ -375,10 +375,10 @@ public class DigitInkTests
     public void AnalyzeRowSeparatesDarkAndUnclassedRuns()
     {
         var bits = Pixels(10, 1, 0);
-        foreach (var y in new[] { 0, 1, 2, 3 })
-            Set(bits, 10, 0, y, 0, 255);
-        foreach (var y in new[] { 6, 7 })
-            Set(bits, 10, 0, y, 0, 255);
+        foreach (var x in new[] { 0, 1, 2, 3 })
+            Set(bits, 10, x, 0, 0, 255);
+        foreach (var x in new[] { 6, 7 })
+            Set(bits, 10, x, 0, 0, 255);
         var ink = DigitInk.AnalyzeRow(bits, 10, 0);
         Assert.Equal((2, 0, 1), (ink.Runs, ink.SolidLightRuns, ink.DarkCenteredRuns));
     }
