@@ -50,7 +50,7 @@ sealed class AppHost
                     IntPtr.Zero,
                     "melratix 倒计时 已在运行。",
                     "melratix 倒计时",
-                    0x40);
+                    Win32.MbIconInformation);
             }
             Console.Error.WriteLine("already-running");
             return 2;

@@ -95,7 +95,7 @@ internal sealed class ChromeMenu
         {
             Win32.MakeUniformlyOpaque(_hwnd);
             Win32.SetWindowPos(_hwnd, Win32.HwndTopmost, left, top, _width, _height, 0);
-            Win32.ShowWindow(_hwnd, 5);
+            Win32.ShowWindow(_hwnd, Win32.Show);
             Win32.SetForegroundWindow(_hwnd);
             Win32.SetFocus(_hwnd);
             Win32.SetCapture(_hwnd);
@@ -108,13 +108,13 @@ internal sealed class ChromeMenu
 
     bool Create()
     {
-        var handle = Win32.Instance;
+        var instance = Win32.Instance;
         var cls = new Win32.WndClass
         {
-            Style = 3,
-            LpfnWndProc = Thunk, HInstance = handle,
-            HCursor = Win32.LoadCursor(0, new nint(32512)),
-            HbrBackground = new nint(6),
+            Style = Win32.CsHredraw | Win32.CsVredraw,
+            LpfnWndProc = Thunk, HInstance = instance,
+            HCursor = Win32.LoadCursor(0, new nint(Win32.Idc.Arrow)),
+            HbrBackground = new nint(Win32.ColorWindow + 1),
             LpszClassName = "4018Menu",
         };
         Win32.RegisterClass(ref cls);
@@ -122,9 +122,9 @@ internal sealed class ChromeMenu
         // fall to DefWindowProc.
         _creating = this;
         _hwnd = Win32.CreateWindowEx(
-            0x80000 | 0x80 | 0x8,
+            Win32.WsExLayered | Win32.WsExToolWindow | Win32.WsExTopmost,
             "4018Menu", "4018", Win32.WsPopup, -32000, -32000, 10, 10,
-            IntPtr.Zero, IntPtr.Zero, handle, IntPtr.Zero);
+            IntPtr.Zero, IntPtr.Zero, instance, IntPtr.Zero);
         _creating = null;
         if (_hwnd == 0) return false;
         Win32.MakeUniformlyOpaque(_hwnd);
@@ -201,7 +201,7 @@ internal sealed class ChromeMenu
         return -1;
     }
 
-    void MoveHot(int directive)
+    void MoveHot(int step)
     {
         if (_rows.Count == 0) return;
         var candidate = _hot;
@@ -210,7 +210,7 @@ internal sealed class ChromeMenu
         // on the last.
         for (var tried = 0; tried < _rows.Count; tried++)
         {
-            candidate += directive;
+            candidate += step;
             if (candidate < 0) candidate = _rows.Count - 1;
             if (candidate >= _rows.Count) candidate = 0;
             if (!_rows[candidate].Separator && _rows[candidate].Enabled)
@@ -255,7 +255,7 @@ internal sealed class ChromeMenu
                 }
                 break;
             case Win32.WmSetCursor:
-                Win32.SetCursor(Win32.LoadCursor(0, new nint(32512)));
+                Win32.SetCursor(Win32.LoadCursor(0, new nint(Win32.Idc.Arrow)));
                 return new nint(1);
             case Win32.WmMouseMove or Win32.WmLButtonDown or Win32.WmLButtonUp or WmRButtonUp:
             {
@@ -287,14 +287,14 @@ internal sealed class ChromeMenu
             }
             case Win32.WmKeyDown:
                 var key = wp.ToInt32();
-                if (key == 0x1B) // VK_ESCAPE
+                if (key == Win32.VkEscape)
                 {
                     Finish(0);
                     return IntPtr.Zero;
                 }
                 if (key == 0x26) { MoveHot(-1); return IntPtr.Zero; } // VK_UP
                 if (key == 0x28) { MoveHot(1); return IntPtr.Zero; }  // VK_DOWN
-                if (key == 0x0D && _hot >= 0 && _hot < _rows.Count && _rows[_hot].Enabled) // VK_ENTER
+                if (key == Win32.VK_RETURN && _hot >= 0 && _hot < _rows.Count && _rows[_hot].Enabled)
                 {
                     Finish(_rows[_hot].Id);
                     return IntPtr.Zero;

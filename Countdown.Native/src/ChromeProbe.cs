@@ -52,7 +52,7 @@ internal static class ChromeProbe
         {
             // Sends the key that the menu's Escape handler reacts to, so the menu closes before
             // the probe exits.
-            Win32.PostMessage(menuWindow, 0x0100, new nint(0x1B), 0);
+            Win32.PostMessage(menuWindow, Win32.WmKeyDown, new nint(Win32.VkEscape), 0);
             Pump(120);
         }
         bind.Hide();

@@ -67,7 +67,7 @@ internal static class Program
                                    || argument.StartsWith("--smoke", StringComparison.OrdinalIgnoreCase)
                                    || argument.StartsWith("--check-update", StringComparison.OrdinalIgnoreCase)))
             {
-                try { Win32.MessageBox(nint.Zero, "程序遇到错误，已写入日志。", "melratix 倒计时", 0); } catch { }
+                try { Win32.MessageBox(nint.Zero, "程序遇到错误，已写入日志。", "melratix 倒计时", Win32.MbOk); } catch { }
             }
             else
             {
