@@ -53,7 +53,7 @@ internal sealed class OverlayWindow
 
     private nint _hwnd;
     private DigitFrame? _frame;
-    private string? _drawn;
+    private string? _drawnDisplay;
     private OverlayBackground _drawnBackground;
     private float _drawnFont;
     private bool _drawnUrgent;
@@ -175,15 +175,15 @@ internal sealed class OverlayWindow
         }
         else if (_surface.Ended && _surface.EndAnimEnabled)
         {
-            var u = EndAnimClock.Sample(_surface.EndAnimTemplate, Environment.TickCount64);
-            pulse = u.Bucket;
-            paint = CaptionPaint.From(_surface.EndAnimTemplate, u);
+            var sample = EndAnimClock.Sample(_surface.EndAnimTemplate, Environment.TickCount64);
+            pulse = sample.Bucket;
+            paint = CaptionPaint.From(_surface.EndAnimTemplate, sample);
         }
         // Font size is compared with a 0.1 px tolerance, so sub-pixel jitter while resizing does
         // not rerender.
         var repaint = force
             || _frame is null
-            || _drawn != _surface.Display
+            || _drawnDisplay != _surface.Display
             || _drawnBackground != _surface.Background
             || MathF.Abs(_drawnFont - _surface.FontPx) > 0.1f
             || _drawnUrgent != _surface.Urgent
@@ -196,7 +196,7 @@ internal sealed class OverlayWindow
         if (repaint)
         {
             _frame = DigitFrame.Render(_surface.Display, _surface.Background, _surface.FontPx, _surface.Urgent, factor, paint);
-            _drawn = _surface.Display;
+            _drawnDisplay = _surface.Display;
             _drawnBackground = _surface.Background;
             _drawnFont = _surface.FontPx;
             _drawnUrgent = _surface.Urgent;
@@ -275,10 +275,10 @@ internal sealed class OverlayWindow
                 BiBitCount = 32,
             },
         };
-        var argb = Win32.CreateDIBSection(screen, ref info, 0, out var bits, nint.Zero, 0);
+        var dib = Win32.CreateDIBSection(screen, ref info, 0, out var bits, nint.Zero, 0);
         try
         {
-            if (argb == nint.Zero || bits == nint.Zero)
+            if (dib == nint.Zero || bits == nint.Zero)
             {
                 AppLog.Write("window", "分层位图创建失败");
                 return;
@@ -286,7 +286,7 @@ internal sealed class OverlayWindow
             // Premultiplied.Length must not exceed Width × Height × 4 bytes, the size of the
             // 32-bit DIB.
             Marshal.Copy(frame.Premultiplied, 0, bits, frame.Premultiplied.Length);
-            var previous = Win32.SelectObject(memory, argb);
+            var previous = Win32.SelectObject(memory, dib);
             var destination = new Win32.Point { X = x, Y = y };
             var size = new Win32.Size { Cx = frame.Width, Cy = frame.Height };
             var source = new Win32.Point();
@@ -307,9 +307,9 @@ internal sealed class OverlayWindow
         }
         finally
         {
-            if (argb != nint.Zero)
+            if (dib != nint.Zero)
             {
-                Win32.DeleteObject(argb);
+                Win32.DeleteObject(dib);
             }
             Win32.DeleteDC(memory);
             Win32.ReleaseDC(nint.Zero, screen);
@@ -510,10 +510,10 @@ internal sealed class OverlayWindow
     private void ShowSystemMenu(Win32.Point at)
     {
         var menu = Win32.CreatePopupMenu();
-        Win32.AppendMenu(menu, _surface.CanStart || _surface.CanResume ? Win32.MfEnabled : Win32.MfGrayed, (nuint)MenuStart, "开始");
-        Win32.AppendMenu(menu, _surface.CanPause ? Win32.MfEnabled : Win32.MfGrayed, (nuint)MenuPause, "暂停");
-        Win32.AppendMenu(menu, Win32.MfEnabled, (nuint)MenuReset, "复位");
-        Win32.AppendMenu(menu, Win32.MfEnabled, (nuint)MenuToggle, "隐藏/显示");
+        Win32.AppendMenu(menu, _surface.CanStart || _surface.CanResume ? Win32.MfEnabled : Win32.MfGrayed, MenuStart, "开始");
+        Win32.AppendMenu(menu, _surface.CanPause ? Win32.MfEnabled : Win32.MfGrayed, MenuPause, "暂停");
+        Win32.AppendMenu(menu, Win32.MfEnabled, MenuReset, "复位");
+        Win32.AppendMenu(menu, Win32.MfEnabled, MenuToggle, "隐藏/显示");
 
         // 弹出菜单前先成为前台窗口，否则点到别处时菜单不会关闭。
         Win32.SetForegroundWindow(_hwnd);
