@@ -181,8 +181,8 @@ internal sealed class BindWindow
             var area = WorkAreaAt(cursor.X, cursor.Y);
             if (BindPlacement.IsUsable(area)) return area;
         }
-        var virt = new Rect { Left = 0, Top = 0, Right = GetSystemMetrics(SM_CXSCREEN), Bottom = GetSystemMetrics(SM_CYSCREEN) };
-        if (BindPlacement.IsUsable(virt)) return virt;
+        var screen = new Rect { Left = 0, Top = 0, Right = GetSystemMetrics(SM_CXSCREEN), Bottom = GetSystemMetrics(SM_CYSCREEN) };
+        if (BindPlacement.IsUsable(screen)) return screen;
         return new Rect { Left = 80, Top = 80, Right = 1360, Bottom = 860 };
     }
 
@@ -330,9 +330,9 @@ internal sealed class BindWindow
         // If GDI+ fails, the shape is drawn as a square-cornered fill. The alpha byte of fill is
         // dropped.
         var fallback = Box(x, y, width, height);
-        var b = CreateSolidBrush(Rgb((int)(fill >> 16 & 0xFF), (int)(fill >> 8 & 0xFF), (int)(fill & 0xFF)));
-        FillRect(hdc, ref fallback, b);
-        DeleteObject(b);
+        var fallbackBrush = CreateSolidBrush(Rgb((int)(fill >> 16 & 0xFF), (int)(fill >> 8 & 0xFF), (int)(fill & 0xFF)));
+        FillRect(hdc, ref fallback, fallbackBrush);
+        DeleteObject(fallbackBrush);
     }
 
     private void Draw(IntPtr hdc, string text, IntPtr font, uint color, int x, int y, int width, int height, uint format)
@@ -414,11 +414,10 @@ internal sealed class BindWindow
             if (message == WM_COMMAND)
             {
                 int id = wParam.ToInt32() & 0xFFFF;
-                // Notification code 0 is BN_CLICKED.
                 int code = wParam.ToInt32() >> 16 & 0xFFFF;
                 // IsDialogMessage turns Enter into IDOK (1) and Escape into IDCANCEL (2) before the
                 // edit's hook sees them.
-                if ((id == Bind && code == 0) || id == 1) { Submit(); return IntPtr.Zero; }
+                if ((id == Bind && code == Clicked) || id == 1) { Submit(); return IntPtr.Zero; }
                 if (id == 2) { Hide(); return IntPtr.Zero; }
                 if (id == PhoneEdit && (code == EN_SETFOCUS || code == EN_KILLFOCUS))
                 {
