@@ -11,8 +11,7 @@ internal static class BindLaunch
         // Smoke runs show neither window and carry no prefill, so a smoke launch never waits on
         // user input.
         if (smoke) return new PlanResult(false, false, string.Empty);
-        var prefill = Prefill(pairingCode);
-        return new PlanResult(true, true, prefill);
+        return new PlanResult(true, true, Prefill(pairingCode));
     }
 
     public static string Prefill(string pairingCode)
@@ -23,10 +22,9 @@ internal static class BindLaunch
     /// <summary>Mainland mobile only.</summary>
     public static bool TryAccept(string? raw, out string code)
     {
-        code = string.Empty;
         // Only a code that normalizes and is a mainland mobile number counts; anything else yields
         // false with an empty code.
-        return PairingCodes.TryNormalize(raw, out code!) && PairingCodes.IsMainlandMobile(code);
+        return PairingCodes.TryNormalize(raw, out code) && PairingCodes.IsMainlandMobile(code);
     }
 
     public static bool TryApply(RelayFile file, string raw)

@@ -49,9 +49,9 @@ internal static class Program
                 }
                 var url = Arg(args, "--smoke") ?? "ws://127.0.0.1:5099/relay";
                 var phone = Arg(args, "--phone") ?? "13800138000";
-                var smoke = new AppHost(smoke: true, url, phone);
-                AppHost.Keep.Host = smoke;
-                return smoke.Run();
+                var smokeHost = new AppHost(smoke: true, url, phone);
+                AppHost.Keep.Host = smokeHost;
+                return smokeHost.Run();
             }
             var host = new AppHost(smoke: false, "wss://relay.example/relay", smokePhone: string.Empty);
             AppHost.Keep.Host = host;

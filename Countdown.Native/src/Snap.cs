@@ -23,8 +23,8 @@ internal static class Snap
             // the earlier one, and null means no corner is near.
             if (dx <= 56 && dy <= 56)
             {
-                var next = Math.Max(dx, dy);
-                if (next < distance) { best = corner; distance = next; }
+                var offset = Math.Max(dx, dy);
+                if (offset < distance) { best = corner; distance = offset; }
             }
         }
         return best;
