@@ -246,7 +246,7 @@ internal sealed class TrayIcon : IDisposable
     {
         // The low word of lParam carries the mouse message for the tray icon.
         var mouseMessage = (uint)(lParam.ToInt64() & 0xffff);
-        if (mouseMessage == Win32.WmLButtonDbl)
+        if (mouseMessage == Win32.WmLButtonDblClk)
         {
             _toggle();
             return;

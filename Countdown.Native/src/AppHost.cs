@@ -160,7 +160,7 @@ sealed class AppHost
         }
         _relay.Start();
         // Timer id 1 fires every 100 ms and drives Tick through WM_TIMER.
-        Win32.SetTimer(pump, (IntPtr)1, 100, IntPtr.Zero);
+        Win32.SetTimer(pump, 1, 100, IntPtr.Zero);
 
         CancellationTokenSource? smokeCancel = null;
         if (_smoke)

@@ -488,7 +488,6 @@ public static class DigitInk
         int x;
         int y;
         int index;
-        var source = plain;
         // 源在 (x,y) 时由它兜起来的 alpha，就是直接用 (x-ox,y-oy) 处的字形去模糊。
         for (y = 0; y < height; y++)
         {
@@ -504,7 +503,7 @@ public static class DigitInk
                     plain[y * width + x] = bits[(sy * width + sx) * 4 + 3];
             }
         }
-        var blurred = BoxBlur(source, width, height, radius);
+        var blurred = BoxBlur(plain, width, height, radius);
         for (index = 0; index < pixels; index++)
         {
             int o = index * 4;

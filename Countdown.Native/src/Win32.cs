@@ -30,7 +30,7 @@ internal static class Win32
     public const uint WmMouseMove = 0x0200;
     public const uint WmLButtonDown = 0x0201;
     public const uint WmLButtonUp = 0x0202;
-    public const uint WmLButtonDbl = 0x0203;
+    public const uint WmLButtonDblClk = 0x0203;
     public const uint WmRButtonUp = 0x0205;
 
     public const uint WM_DESTROY = 0x0002;
